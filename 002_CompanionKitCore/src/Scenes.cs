@@ -1,0 +1,22 @@
+using System;
+
+namespace CompanionKit.Core
+{
+    public static class Scenes
+    {
+        /// <summary>
+        /// A gameplay scene is any named scene that is not a menu or a loading transition.
+        /// </summary>
+        // Inferred: the caller only names the question; menu/transition markers are assumed.
+        public static bool IsGameplay(string sceneName)
+        {
+            if (string.IsNullOrWhiteSpace(sceneName)) return false;
+            foreach (var marker in NonGameplayMarkers)
+                if (sceneName.IndexOf(marker, StringComparison.OrdinalIgnoreCase) >= 0)
+                    return false;
+            return true;
+        }
+
+        private static readonly string[] NonGameplayMarkers = new[] { "Menu", "Transition" };
+    }
+}
