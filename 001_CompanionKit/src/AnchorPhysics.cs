@@ -237,7 +237,7 @@ namespace CompanionKit
                             $"{TagPhys} re-stamp: {label} was reset by a collider toggle (restamps={_restamps}).");
                     }
                     break;
-                case AnchorPhysAction.Revoke:
+                case AnchorPhysAction.Unstamp:
                     UnityEngine.Physics.IgnoreCollision(a, b, false);
                     // Removing the key means a later switch back to PassPlayer takes the Stamp
                     // path again and logs it afresh.

@@ -306,9 +306,9 @@ namespace CompanionKit
                     return null;
                 }
                 // A SPAWN hands BuildPuppet the template's attribute capture (Bug 24); ranged settings pass through (Bug 21).
-                var puppet = BodyFactory.BuildPuppet(body, player, facadeSkillsLocked: false,
+                var puppet = BodyFactory.BuildPuppet(body, player, consume: false,
                     rangedProjectileFilter: rangedProjectileFilter, rangedSkillPrefabId: rangedSkillPrefabId,
-                    spawnCapture: template.Captured);
+                    precaptured: template.Captured);
                 if (puppet != null)
                 {
                     // Bug 28: the puppet's identity is the template's captured species.

@@ -506,7 +506,7 @@ namespace CompanionKit
                 ai != null && ai.NavMeshAgent != null && ai.NavMeshAgent.updatePosition,
                 glueDist);
 
-            if (gAction == AnchorGlueAction.NoOp)
+            if (gAction == AnchorGlueAction.None)
                 return;
 
             // Body facing is the flat yaw basis.
@@ -525,13 +525,13 @@ namespace CompanionKit
 
             switch (gAction)
             {
-                case AnchorGlueAction.SetPose:
+                case AnchorGlueAction.Write:
                     Current.transform.SetPositionAndRotation(want, q);
                     // Resetting the note lets the next switch into agent-driven mode be logged
                     // again.
                     _agentWarpNoted = false; // in-close again: a later outer-mode flip logs afresh
                     break;
-                case AnchorGlueAction.Teleport:
+                case AnchorGlueAction.SafeTeleport:
                     // Close the gap as a local teleport; fall back to a plain transform write.
                     try { Current.Internal_SendTeleport(want, q); }
                     catch (Exception ex)
@@ -552,7 +552,7 @@ namespace CompanionKit
                             "{0} closed a {1:F1}m gap (collider-safe local move, no RPC).", TagGlue, glueDist));
                     }
                     break;
-                case AnchorGlueAction.WarpAgent:
+                case AnchorGlueAction.AgentWarp:
                     // The nav agent drives the transform here, so the agent is warped instead.
                     if (ai != null && ai.NavMeshAgent != null)
                         ai.NavMeshAgent.Warp(want);

@@ -442,7 +442,7 @@ namespace CompanionKit
         public static BepInEx.Logging.ManualLogSource Log;
 
         /// <summary>The runtime default settings, used by components that have none injected.</summary>
-        public static ICompanionSettings DefaultSettings;
+        public static ICompanionSettings DefaultSettings = new CompanionSettingsDefaults();
 
         /// <summary>Is this position a sane spot in the loaded world? Delegates to the shared
         /// <see cref="CompanionKit.Core.WorldPosition"/> helper.</summary>

@@ -228,8 +228,8 @@ namespace CompanionKit
         /// </summary>
         public static object CapturePayload(Scene donor)
         {
-            // includeUnconfirmed is true, so unconfirmed donor entries are tried here as well.
-            var keys = DonorTable.KeysForScene(DonorHarvest.DonorScenes, donor.name, includeUnconfirmed: true);
+            // includeOversized is true, so oversized (expedition-tier) donor entries are tried here as well.
+            var keys = DonorTable.KeysForScene(DonorHarvest.DonorScenes, donor.name, includeOversized: true);
 
             string active = ActiveSpecies;
             if (!string.IsNullOrEmpty(active))
@@ -366,7 +366,7 @@ namespace CompanionKit
                 // WarmRetryStep decides between proceed, give up and defer from the elapsed time
                 // held in retryState. The state advances only after the wait below, so the first
                 // check happens with no delay.
-                var gate = CompanionKit.Core.ExpeditionWarm.WarmRetryStep(ref retryState, transient, retry);
+                var gate = CompanionKit.Core.ExpeditionWarm.WarmRetryStep(in retryState, transient, retry);
                 if (gate == CompanionKit.Core.ExpeditionWarm.WarmGate.Proceed)
                 {
                     if (announcedDefer)
@@ -392,7 +392,7 @@ namespace CompanionKit
                     Log.LogMessage($"[EXPEDITION] auto-warm: still waiting for the load to settle ({retryState.ElapsedSeconds:F0}s/{retry.MaxWaitSeconds:F0}s, {why}).");
                 // The realtime wait keeps polling while the game's timeScale is 0 or slowed.
                 yield return new UnityEngine.WaitForSecondsRealtime(retry.PollSeconds);
-                retryState = CompanionKit.Core.ExpeditionWarm.WarmRetryAdvance(ref retryState, retry.PollSeconds);
+                retryState = CompanionKit.Core.ExpeditionWarm.WarmRetryAdvance(in retryState, retry.PollSeconds);
             }
         }
 
@@ -428,9 +428,9 @@ namespace CompanionKit
                 {
                     case CompanionKit.Core.ExpeditionWarm.ListOutcome.Warm:
                         Log.LogMessage($"[EXPEDITION] AlwaysWarmSpecies: '{d.Species}' → warming '{d.Scene}'."); break;
-                    case CompanionKit.Core.ExpeditionWarm.ListOutcome.Additive:
+                    case CompanionKit.Core.ExpeditionWarm.ListOutcome.SkippedAdditive:
                         Log.LogMessage($"[EXPEDITION] AlwaysWarmSpecies: '{d.Species}' has an ADDITIVE donor — the normal harvest chain covers it, no trip."); break;
-                    case CompanionKit.Core.ExpeditionWarm.ListOutcome.Covered:
+                    case CompanionKit.Core.ExpeditionWarm.ListOutcome.SkippedCached:
                         Log.LogMessage($"[EXPEDITION] AlwaysWarmSpecies: '{d.Species}' is already covered by the template cache."); break;
                     default:
                         Log.LogWarning($"[EXPEDITION] AlwaysWarmSpecies: '{d.Species}' resolves to NOTHING in the donor table — check the spelling (see 'expedition' / DonorScenes.txt)."); break;
@@ -524,7 +524,7 @@ namespace CompanionKit
         private static bool SceneHasUncachedKey(string scene)
         {
             bool sweptBefore = _sweptScenes.Contains(scene);
-            foreach (var key in CompanionKit.Core.DonorTable.KeysForScene(DonorHarvest.DonorScenes, scene, includeUnconfirmed: true))
+            foreach (var key in CompanionKit.Core.DonorTable.KeysForScene(DonorHarvest.DonorScenes, scene, includeOversized: true))
             {
                 if (BodyTemplateCache.TryResolveExact(key, out _)) continue;
                 // A key that failed before is skipped only when this exact scene was swept. A miss
