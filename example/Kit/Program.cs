@@ -121,13 +121,16 @@ namespace CompanionKit.Example
                 $"weapon damage {anchor.CurrentWeapon.Damage.TotalDamage:F0}, voice '{anchor.GetComponent<CharacterSoundManager>().m_characterSoundsPresets?.name}', " +
                 $"{companion.Anchor.PhysicsFragment()}.");
 
+            Vector3 bodyStart = body.transform.position;
             Walk(s_player.transform.position + new Vector3(-12f, 0f, 0f), 3f);
             PlayerLoop.RunSeconds(2f);
-            Say($"K3 the player walks 12 m: anchor {Dist(anchor, s_player):F1} m behind the player, body {Dist(body, anchor):F1} m from the anchor.");
+            Say($"K3 the player walks 12 m: anchor {Dist(anchor, s_player):F1} m behind the player; the body walked " +
+                $"{Vector3.Distance(bodyStart, body.transform.position):F1} m and is {Dist(body, anchor):F1} m from the anchor.");
 
+            Vector3 from = s_player.transform.position;
             s_player.transform.position = new Vector3(530f, 20f, 497f);
             PlayerLoop.RunSeconds(0.5f);
-            Say($"K3 the player dashes 42 m: anchor recalled to {Dist(anchor, s_player):F1} m (leash " +
+            Say($"K3 the player dashes {Vector3.Distance(from, s_player.transform.position):F0} m: anchor recalled to {Dist(anchor, s_player):F1} m (leash " +
                 $"{CompanionRuntime.DefaultSettings.AnchorLeashDistance:F0} m), body {Dist(body, s_player):F1} m from the player.");
             PlayerLoop.RunSeconds(2f);
             return companion;
@@ -176,6 +179,11 @@ namespace CompanionKit.Example
                 rig = ProjectileCapture.From(src, "Acid", rigHolder.transform);
                 return BodyFactory.BuildPuppet(src, s_player, false);
             }, done));
+            if (spitter == null || rig == null)
+            {
+                Say("K5 FAILED: no spitter body or no rig.");
+                return;
+            }
             ProjectileCapture.Attach(rig, spitter);
             CompanionBody hyena = companion.Body;
             CompanionCombat combat = companion.AdoptBody(spitter, true);
