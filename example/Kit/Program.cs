@@ -4,31 +4,13 @@
 // run a companion with its anchor, fight, give a ranged body its shooter, despawn. The player loop is
 // fast-forwarded; every [Kit] line prints what the kit's own objects hold at that point.
 using System;
-using System.Collections;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using static CompanionKit.Example.CompanionMod;
 
 namespace CompanionKit.Example
 {
-    /// <summary>
-    /// The companion mod's behaviour: ticks its companion every frame with itself as the host, and keeps the
-    /// anchor's stats and vitals on the body's captured ones.
-    /// </summary>
-    public sealed class CompanionMod : MonoBehaviour
-    {
-        public Companion Companion;
-
-        void Update()
-        {
-            Character player = CharacterManager.Instance?.GetFirstLocalCharacter();
-            if (Companion?.Body == null || player == null) return;
-            Companion.Tick(player, this);
-            Companion.Anchor.ApplyCreatureStats(Companion.Body.CapturedStats);
-            if (Companion.Body.CapturedStats != null) Companion.Anchor.ApplyVitals(Companion.Body.CapturedStats.MaxHealth);
-        }
-    }
-
     /// <summary>The kit's calls in the order a companion mod makes them, on the example world.</summary>
     public static class Program
     {
@@ -62,7 +44,7 @@ namespace CompanionKit.Example
         {
             Say($"K1 harvest 'Hyena' from the additive donor scene '{World.Donor}'.");
             EnvironmentConditions env = EnvironmentConditions.Instance;
-            CompanionBody body = Await<CompanionBody>(done => DonorHarvest.Harvest(World.Donor, "Hyena", s_player, done));
+            CompanionBody body = s_mod.Await<CompanionBody>(done => DonorHarvest.Harvest(World.Donor, "Hyena", s_player, done));
             if (body == null)
             {
                 Say("K1 FAILED: no body.");
@@ -82,7 +64,7 @@ namespace CompanionKit.Example
         static bool K2Template()
         {
             Say("K2 capture templates 'Bandit' and 'Spitter Queen' (no donor of its own: the table's nearest key is 'Spitter').");
-            Await<object>(done => DonorHarvest.HarvestScene(World.Donor, "templates", scene =>
+            s_mod.Await<object>(done => DonorHarvest.HarvestScene(World.Donor, "templates", scene =>
             {
                 BodyTemplateCache.Capture(DonorHarvest.FindLiveInScene(scene, "Bandit"), "Bandit");
                 DonorHarvest.TryGetDonorScenes("Spitter Queen", out _, out string searchTerm);
@@ -122,7 +104,7 @@ namespace CompanionKit.Example
                 $"{companion.Anchor.PhysicsFragment()}.");
 
             Vector3 bodyStart = body.transform.position;
-            Walk(s_player.transform.position + new Vector3(-12f, 0f, 0f), 3f);
+            Walk(s_player, s_player.transform.position + new Vector3(-12f, 0f, 0f), 3f);
             PlayerLoop.RunSeconds(2f);
             Say($"K3 the player walks 12 m: anchor {Dist(anchor, s_player):F1} m behind the player; the body walked " +
                 $"{Vector3.Distance(bodyStart, body.transform.position):F1} m and is {Dist(body, anchor):F1} m from the anchor.");
@@ -174,7 +156,7 @@ namespace CompanionKit.Example
             var rigHolder = new GameObject("ExampleRigHolder");
             rigHolder.SetActive(false);
             ProjectileCapture.RangedAttackRig rig = null;
-            var spitter = (CompanionBody)Await<object>(done => DonorHarvest.Harvest(World.Donor, "Spitter", src =>
+            var spitter = (CompanionBody)s_mod.Await<object>(done => DonorHarvest.Harvest(World.Donor, "Spitter", src =>
             {
                 rig = ProjectileCapture.From(src, "Acid", rigHolder.transform);
                 return BodyFactory.BuildPuppet(src, s_player, false);
@@ -220,28 +202,6 @@ namespace CompanionKit.Example
                 $"stance passive {companion.Stance.Passive}, commanded '{companion.Stance.CommandedTarget?.Name ?? "none"}'.");
         }
 
-        /// <summary>Runs a kit coroutine on the mod's behaviour until it reports back (at most 10 s).</summary>
-        static T Await<T>(Func<Action<T>, IEnumerator> start) where T : class
-        {
-            T result = null;
-            bool done = false;
-            s_mod.StartCoroutine(start(r => { result = r; done = true; }));
-            PlayerLoop.RunUntil(() => done, 10f);
-            return result;
-        }
-
-        /// <summary>The game moving the player: a walk at <paramref name="speed"/> m/s, facing the way.</summary>
-        static void Walk(Vector3 to, float speed)
-        {
-            Transform t = s_player.transform;
-            t.rotation = Quaternion.LookRotation(to - t.position);
-            while (Vector3.Distance(t.position, to) > 0.01f)
-            {
-                t.position = Vector3.MoveTowards(t.position, to, speed * PlayerLoop.DefaultDelta);
-                PlayerLoop.Step(PlayerLoop.DefaultDelta);
-            }
-        }
-
         static int Hidden(Character c)
         {
             int n = 0;
@@ -256,7 +216,6 @@ namespace CompanionKit.Example
             return total;
         }
 
-        static float Dist(Component a, Component b) => Vector3.Distance(a.transform.position, b.transform.position);
 
         static string F(Vector3 v) => v.ToString("F1");
 

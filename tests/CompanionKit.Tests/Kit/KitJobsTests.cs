@@ -5,6 +5,7 @@ using CompanionKit.Tests.Plugin;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static CompanionKit.Example.CompanionMod;
 using static CompanionKit.Tests.Kit.KitMod;
 
 namespace CompanionKit.Tests.Kit
