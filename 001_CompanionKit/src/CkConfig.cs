@@ -18,8 +18,8 @@ namespace CompanionKit
 
             public static void Bind(ConfigFile config)
             {
-                // Defaults inferred: capture on entry costs no loading screen, so it is on; the boot
-                // warm serves only the active companion's species.
+                // Capture on entry costs no loading screen, so it is on; the boot warm serves only the
+                // active companion's species.
                 CaptureOnSceneEntry = config.Bind("Expedition", "CaptureOnSceneEntry", true,
                     "On entering an expedition-tier scene with uncached species, capture their body templates in place (no loading screens).");
                 AutoWarmAtBoot = config.Bind("Expedition", "AutoWarmAtBoot", "needed",

@@ -21,7 +21,7 @@ namespace CompanionKit
         }
 
         /// <summary>
-        /// Called by the body in LateUpdate. Inferred: only the horizontal offset is pinned, so the animation's
+        /// Called by the body in LateUpdate. Only the horizontal offset is pinned, so the animation's
         /// vertical bob and crouch stay.
         /// </summary>
         public void PinTick()

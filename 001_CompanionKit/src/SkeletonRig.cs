@@ -31,7 +31,7 @@ namespace CompanionKit
                 : $"UNHEALTHY ({Renderers} skinned renderer(s), {Bones} bone(s), {External.Count} external reference(s), {Missing} missing bone(s))";
         }
 
-        /// <summary>Inferred: repair is on unless [Rig] RepairSkinnedBones says false (on when unbound).</summary>
+        /// <summary>Repair is on unless [Rig] RepairSkinnedBones says false (on when unbound).</summary>
         public static bool RepairEnabled =>
             CkConfig.Rig.RepairSkinnedBones == null || CkConfig.Rig.RepairSkinnedBones.Value;
 

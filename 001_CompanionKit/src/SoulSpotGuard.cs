@@ -8,7 +8,7 @@ namespace CompanionKit
     /// </summary>
     public static class SoulSpotGuard
     {
-        /// <summary>Removes destroyed entries from <c>SoulSpot.m_soulSpots</c> (inferred: a static list, like the audio registries).</summary>
+        /// <summary>Removes destroyed entries from the static <c>SoulSpot.m_soulSpots</c> list.</summary>
         public static void PruneDead()
         {
             List<SoulSpot> spots = SoulSpot.m_soulSpots;

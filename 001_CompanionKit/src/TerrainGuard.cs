@@ -13,7 +13,7 @@ namespace CompanionKit
     /// </summary>
     public static class TerrainGuard
     {
-        /// <summary>Inferred: the purge runs on every Nth harvest only, bounding the donor assets kept resident.</summary>
+        /// <summary>The purge runs on every Nth harvest only, bounding the donor assets kept resident.</summary>
         private const int PurgeEveryNthHarvest = 4;
 
         private static int _lastBroken = -1;

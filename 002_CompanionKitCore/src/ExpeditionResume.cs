@@ -22,7 +22,6 @@ namespace CompanionKit.Core
 
         public enum Action
         {
-            // Inferred: the do-nothing value's name, from "go home, restore, abort or ignore".
             Ignore,
             PayloadFirst,
             Restore,

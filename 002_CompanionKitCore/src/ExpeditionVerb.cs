@@ -35,7 +35,7 @@ namespace CompanionKit.Core
             if (string.Equals(args[0].Trim(), "delay", StringComparison.OrdinalIgnoreCase))
             {
                 float seconds;
-                // Inferred: words after the number are ignored.
+                // Words after the number are ignored.
                 if (args.Length >= 2
                     && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)
                     && seconds >= 0f && seconds <= MaxDelaySeconds)

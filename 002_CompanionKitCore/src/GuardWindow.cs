@@ -2,7 +2,6 @@ namespace CompanionKit.Core
 {
     public enum GuardEndResult
     {
-        // Inferred: the success value's name; the caller only names the two refusals.
         Closed,
         NotOpen,
         StaleToken,

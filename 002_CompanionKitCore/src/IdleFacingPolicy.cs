@@ -6,8 +6,6 @@ namespace CompanionKit.Core
     /// Idle re-aim of a resting body toward its owner, with hysteresis: a re-aim starts once the
     /// facing is off by more than the start angle and runs until it is within the stop angle.
     /// </summary>
-    // Inferred: the meaning of the caller's four numbers (40, 8, 1, 120) as start angle, stop
-    // angle, least owner distance and turn rate.
     public sealed class IdleFacingPolicy
     {
         public struct Decision

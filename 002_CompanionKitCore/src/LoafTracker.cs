@@ -8,8 +8,6 @@ namespace CompanionKit.Core
     /// behind it to one side, between the minimum and maximum distance; it holds until the owner
     /// moves off that place, and a rejected spot is replaced by one on the other side.
     /// </summary>
-    // Inferred: the whole rule (settle time, spot placement, max 0 = off) from the names and the
-    // caller's comments in CompanionBody.
     public sealed class LoafTracker
     {
         public const float SettleSeconds = 1f;

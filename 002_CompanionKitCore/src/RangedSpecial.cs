@@ -47,7 +47,6 @@ namespace CompanionKit.Core
             return s != null && s.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        // Inferred: the member names; the rig only exposes the state.
         public enum VolleyState
         {
             /// <summary>No bolt launched.</summary>

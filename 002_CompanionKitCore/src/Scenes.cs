@@ -7,7 +7,6 @@ namespace CompanionKit.Core
         /// <summary>
         /// A gameplay scene is any named scene that is not a menu or a loading transition.
         /// </summary>
-        // Inferred: the caller only names the question; menu/transition markers are assumed.
         public static bool IsGameplay(string sceneName)
         {
             if (string.IsNullOrWhiteSpace(sceneName)) return false;

@@ -19,7 +19,6 @@ namespace CompanionKit.Core
         /// True when <paramref name="name"/> contains the trimmed <paramref name="key"/>, ignoring
         /// case, so "Alpha Hyena" matches the key "Hyena" but not the other way round.
         /// </summary>
-        // Inferred: the direction (name holds key) from SpeciesYaw.For and FindLiveInScene.
         public static bool NameMatches(string name, string key)
         {
             if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(key))

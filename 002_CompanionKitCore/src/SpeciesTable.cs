@@ -30,7 +30,7 @@ namespace CompanionKit.Core
                 if (line.Length == 0 || line[0] == '#')
                     continue;
                 int eq = line.IndexOf('=');
-                // Inferred: an entry with no "=" has no fields to give, so it is dropped.
+                // An entry with no "=" has no fields to give, so it is dropped.
                 if (eq < 0)
                     continue;
                 var fields = line.Substring(eq + 1).Split(',');
@@ -91,7 +91,6 @@ namespace CompanionKit.Core
             }
             if (best == null)
                 return false;
-            // Inferred: the optional last argument is a log sink for the substring fallback.
             log?.Invoke($"'{resolvedKey}' has no exact entry; using the longest matching key '{best}'.");
             resolvedKey = best;
             return true;

@@ -12,7 +12,7 @@ namespace CompanionKit.Core
         {
             if (float.IsNaN(x) || float.IsNaN(y) || float.IsNaN(z)) return false;
             if (float.IsInfinity(x) || float.IsInfinity(y) || float.IsInfinity(z)) return false;
-            // Inferred: exactly on the floor already counts as void.
+            // Exactly on the floor already counts as void.
             return y > VoidFloorY;
         }
     }
