@@ -155,7 +155,7 @@ namespace CompanionKit.Example
             new GameObject("GrottoSoulSpot").AddComponent<SoulSpot>();
             Creature("Merchant", "merchant01", 33, new Vector3(-50f, 0f, -50f), Character.Factions.NONE, 150f, 0f, true);
 
-            // The spitter shoots a homing glob that deals its damage on the first live character it touches.
+            // The spitter shoots a glob that deals its damage on the first live character it touches.
             Character spitter = Creature("Spitter", "spitterA", 31, new Vector3(-36f, 0f, -44f),
                 Character.Factions.Monsters, 70f, 6f, true);
             var skill = new GameObject("SpitSkill");
@@ -172,11 +172,10 @@ namespace CompanionKit.Example
             hit.AddComponent<PunctualDamage>().Damages = new[] { new DamageType(DamageType.Types.Decay, 18f) };
         }
 
-        /// <summary>A spawn point at <paramref name="at"/>, and the local player there when none exists yet
-        /// (the level loader carries the player across area switches).</summary>
+        /// <summary>The local player at <paramref name="at"/> when none exists yet (the level loader carries the
+        /// player across area switches).</summary>
         static void Spawn(Vector3 at)
         {
-            new GameObject("SpawnPoint").AddComponent<SpawnPoint>().transform.position = at;
             if (CharacterManager.Instance.GetFirstLocalCharacter() != null) return;
             Character.Create(new CharacterSetup
             {

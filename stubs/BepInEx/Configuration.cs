@@ -28,19 +28,13 @@ namespace BepInEx.Configuration
         private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, string description)
         {
             _file = file;
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
             Description = description;
             _value = defaultValue;
         }
 
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
         public string Description { get; }
 
         public T Value
@@ -82,7 +76,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription?.Description);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription?.Description);
             bool known = _read.TryGetValue((section, key), out var text);
             if (known) entry.Load(text);
             _bound.Add((section, key, entry.Description, () => entry.Text));

@@ -16,9 +16,6 @@ public class GlobalAudioManager : MonoBehaviour
         CreatureHurt,
         CreatureDeath,
         CreatureAttack1,
-        CreatureAttack2,
-        AmbienceWind,
-        AmbienceWater,
         Impact
     }
 
@@ -30,7 +27,6 @@ public class GlobalAudioManager : MonoBehaviour
     DictionaryExt<AmbienceSound, float> m_ambienceStartTimes = new DictionaryExt<AmbienceSound, float>();
     DictionaryExt<AmbienceSound, float> m_ambienceEndTimes = new DictionaryExt<AmbienceSound, float>();
     List<AmbienceZone> m_ambienceZonesWaitingForTarget = new List<AmbienceZone>();
-    List<AmbienceSound> m_lockedAmbiences = new List<AmbienceSound>();
 
     /// <summary>The prefab each sound's instances are made from.</summary>
     public Dictionary<Sounds, SplitableSoundSource> m_soundPrefabs = new Dictionary<Sounds, SplitableSoundSource>();
@@ -66,7 +62,7 @@ public class GlobalAudioManager : MonoBehaviour
                 var go = new GameObject("Sound_" + sound);
                 go.transform.SetParent(prefabs.transform, false);
                 m_soundPrefabs[sound] = go.AddComponent<SplitableSoundSource>();
-                MixerGroupPerSound[sound] = sound.ToString().StartsWith("Ambience") ? "Ambience" : "SFX";
+                MixerGroupPerSound[sound] = "SFX";
             }
         }
     }
@@ -77,13 +73,6 @@ public class GlobalAudioManager : MonoBehaviour
             && CharacterManager.Instance.GetFirstLocalCharacter() != null)
         {
             m_ambienceZonesWaitingForTarget.Clear();
-        }
-        foreach (AmbienceSound sound in m_timelessAmbientSounds)
-        {
-            if (sound != null && sound.enabled && !sound.IsPlaying && !m_lockedAmbiences.Contains(sound))
-            {
-                sound.Play();
-            }
         }
     }
 
@@ -115,14 +104,10 @@ public class GlobalAudioManager : MonoBehaviour
         }
     }
 
-    /// <summary>Stops an ambience and keeps the manager from playing it again.</summary>
+    /// <summary>Stops an ambience.</summary>
     public void LockAmbience(AmbienceSound _sound)
     {
         _sound.Stop();
-        if (!m_lockedAmbiences.Contains(_sound))
-        {
-            m_lockedAmbiences.Add(_sound);
-        }
     }
 
     /// <summary>Stops and forgets every sound player (on each area switch).</summary>
@@ -178,7 +163,7 @@ public class GlobalAudioManager : MonoBehaviour
             return null;
         }
         instance.transform.position = _position != null ? _position.position : transform.position;
-        instance.Play(_volume, Mathf.Clamp(_pitch, Mathf.Min(_minPitch, _maxPitch), Mathf.Max(_minPitch, _maxPitch)));
+        instance.Play();
         BusySounds[_sound] = Time.time + instance.Length;
         return instance;
     }
@@ -191,7 +176,6 @@ public class AmbienceSound : MonoBehaviour
     public bool Timeless = true;
     public float StartHour;
     public float EndHour = 24f;
-    public float Volume = 1f;
     /// <summary>The source it plays through (optional).</summary>
     public AudioSource m_audioSource;
     [NonSerialized] bool m_playing;
@@ -206,30 +190,25 @@ public class AmbienceSound : MonoBehaviour
         }
     }
 
-    public void Play() => m_playing = true;
-
     public void Stop() => m_playing = false;
 
     void Update() => OnUpdate();
 
-    /// <summary>Per-frame update: keeps the source on the sound and at its volume.</summary>
+    /// <summary>Per-frame update: keeps the source on the sound.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void OnUpdate()
     {
         if (!ReferenceEquals(m_audioSource, null))
         {
             m_audioSource.transform.position = transform.position;
-            m_audioSource.volume = m_playing ? Volume : 0f;
         }
     }
 }
 
-/// <summary>An ambience heard around a point; fades with the local player's distance and waits while there is none.</summary>
+/// <summary>An ambience heard around a point; waits while there is no local player.</summary>
 public class AmbienceZone : AmbienceSound
 {
-    public float Radius = 15f;
-
-    /// <summary>Per-frame update: volume from the local player's distance.</summary>
+    /// <summary>Per-frame update: waits for a local player, then updates as an ambience sound.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnUpdate()
     {
@@ -242,8 +221,6 @@ public class AmbienceZone : AmbienceSound
             }
             return;
         }
-        float distance = Vector3.Distance(target.transform.position, transform.position);
-        Volume = distance <= Radius ? 1f : Mathf.Clamp01(1f - (distance - Radius) / Radius);
         base.OnUpdate();
     }
 }
@@ -253,42 +230,33 @@ public class SplitableSoundSource : MonoBehaviour
 {
     /// <summary>Seconds a play lasts.</summary>
     public float Length = 1f;
-    public float Volume = 1f;
-    public float Pitch = 1f;
     [NonSerialized] float m_playingUntil = -1f;
 
     /// <summary>True while a play lasts (reads the GameObject: throws once destroyed).</summary>
     public bool IsPlaying => gameObject.activeSelf && Time.time < m_playingUntil;
 
-    public void Play(float _volume, float _pitch)
+    public void Play()
     {
-        Volume = _volume;
-        Pitch = _pitch;
         m_playingUntil = Time.time + Length;
         if (!gameObject.activeSelf)
         {
             gameObject.SetActive(true);
         }
     }
-
-    public void Stop() => m_playingUntil = -1f;
 }
 
 /// <summary>A sound player placed in a scene; joins <see cref="GlobalAudioManager.m_players"/> when it wakes.</summary>
 public class SoundPlayer : MonoBehaviour
 {
-    [NonSerialized] bool m_playing = true;
-
     void Awake() => GlobalAudioManager.m_players.Add(this);
 
     /// <summary>Silences the player (reads its GameObject: throws once destroyed).</summary>
     public void Stop()
     {
-        m_playing = false;
         AudioSource source = GetComponent<AudioSource>();
         if (source != null)
         {
-            source.volume = 0f;
+            source.mute = true;
         }
     }
 }

@@ -33,8 +33,6 @@ public class Character : MonoBehaviour
     public float Lifetime;
     /// <summary>When set, the character deactivates its GameObject once its start-up is done.</summary>
     public bool DisableAfterInit;
-    /// <summary>UID of the character that summoned this one (empty when none).</summary>
-    public string SummonerUID = "";
     /// <summary>Called once when the character dies.</summary>
     public UnityAction OnDeath;
 
@@ -72,8 +70,6 @@ public class Character : MonoBehaviour
     public bool IsAI => m_isAI;
 
     public bool IsLocalPlayer => m_isLocalPlayer;
-
-    public bool IsDead => m_dead;
 
     public bool Alive => !m_dead;
 
@@ -210,7 +206,7 @@ public class Character : MonoBehaviour
         TakeDamage(_damage, _dealer);
     }
 
-    /// <summary>A hit carrying typed damage (an effect's hit); each type is reduced by this character's resistance.</summary>
+    /// <summary>A hit carrying typed damage (an effect's hit): the sum of its damages.</summary>
     public void ReceiveHit(Object _damageSource, DamageType[] _damages, Vector3 _hitDir, Vector3 _hitPos,
                            Character _dealer, float _knockBack)
     {
@@ -218,8 +214,7 @@ public class Character : MonoBehaviour
         {
             return;
         }
-        float total = Stats != null ? Stats.GetDamageAfterResistance(_damages) : DamageList.Sum(_damages);
-        TakeDamage(total, _dealer);
+        TakeDamage(DamageList.Sum(_damages), _dealer);
     }
 
     void TakeDamage(float _amount, Character _dealer)
@@ -258,10 +253,6 @@ public class Character : MonoBehaviour
         if (ai != null)
         {
             ai.enabled = false;
-        }
-        foreach (CharacterJointManager joint in GetComponentsInChildren<CharacterJointManager>(true))
-        {
-            joint.RestoreJoint();
         }
         OnDeath?.Invoke();
     }
@@ -325,8 +316,7 @@ public class Character : MonoBehaviour
             statesGo.transform.SetParent(go.transform, false);
             AISWander wander = statesGo.AddComponent<AISWander>();
             wander.DetectRange = _setup.DetectRange;
-            AISCombat combat = statesGo.AddComponent<AISCombat>();
-            combat.AttackDamage = _setup.WeaponDamage > 0f ? _setup.WeaponDamage : 10f;
+            statesGo.AddComponent<AISCombat>();
             CharacterAI ai = go.AddComponent<CharacterAI>();
             ai.m_aiStatesRoot = statesGo.transform;
             go.AddComponent<AISquadMember>();

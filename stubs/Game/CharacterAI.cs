@@ -1,6 +1,5 @@
 // Stand-in for the game's creature AI: CharacterAI runs one of its states (found under m_aiStatesRoot); wander
-// follows an optional transform and engages enemies (other factions), combat chases the locked character and
-// hits it. Also targeting (a lock on a character's locking point) and the squad classes.
+// follows an optional transform and engages enemies (other factions), combat chases the locked character. Also targeting (a lock on a character's locking point) and the squad classes.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
@@ -218,15 +217,11 @@ public class AISWander : AIState
     }
 }
 
-/// <summary>Fight state: chases the locked character and hits it; back to state 0 when it is gone.</summary>
+/// <summary>Fight state: chases the locked character and stops within attack range; back to state 0 when it is gone.</summary>
 public class AISCombat : AIState
 {
     public float AttackRange = 2.5f;
-    public float AttackInterval = 2f;
-    /// <summary>Damage of a hit when the character has no weapon.</summary>
-    public float AttackDamage = 10f;
     public float GiveUpDistance = 30f;
-    float m_nextAttack;
 
     public override void UpdateState(CharacterAI _ai)
     {
@@ -248,16 +243,6 @@ public class AISCombat : AIState
             return;
         }
         _ai.StopMoving();
-        if (Time.time < m_nextAttack)
-        {
-            return;
-        }
-        m_nextAttack = Time.time + AttackInterval;
-        Character me = _ai.Character;
-        Weapon weapon = me.CurrentWeapon;
-        float damage = weapon != null ? (weapon.Damage != null ? weapon.Damage.TotalDamage : 0f) : AttackDamage;
-        Vector3 dir = (target.transform.position - _ai.transform.position).normalized;
-        target.ReceiveHit(weapon, damage, dir, target.CenterPosition, 0f, 1f, me, weapon != null ? weapon.Impact : 0f);
     }
 }
 

@@ -152,7 +152,6 @@ public class CharacterManager : MonoBehaviour
         if (character != null)
         {
             character.UID = Character.NewUID();
-            character.SummonerUID = _summonerUID;
         }
         PhotonView view = go.GetComponent<PhotonView>();
         if (view != null)

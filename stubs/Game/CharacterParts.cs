@@ -1,5 +1,5 @@
 // Stand-in for the smaller parts of a game character: visuals, health bar, status effects, movement helpers,
-// ragdoll joint caches (the bone's joint cached and removed on waking, restored on death) and sounds.
+// ragdoll joint caches (the bone's joint cached and removed on waking) and sounds.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,7 +7,6 @@ using UnityEngine;
 [System.Serializable]
 public class CharacterVisualData
 {
-    public string SkinName = "";
 }
 
 /// <summary>Holder of a character's visuals.</summary>
@@ -59,7 +58,7 @@ public class RigidbodySuspender : MonoBehaviour
 
 /// <summary>
 /// Ragdoll joint cache on one bone: when it wakes it records the bone's CharacterJoint and removes it (the
-/// ragdoll is idle while alive); <see cref="RestoreJoint"/> adds the joint back from the cache.
+/// ragdoll is idle while alive).
 /// </summary>
 public class CharacterJointManager : MonoBehaviour
 {
@@ -94,24 +93,6 @@ public class CharacterJointManager : MonoBehaviour
         m_swing1Limit = joint.swing1Limit;
         m_swing2Limit = joint.swing2Limit;
         DestroyImmediate(joint);
-    }
-
-    /// <summary>Adds the cached joint back (ragdoll on death).</summary>
-    public void RestoreJoint()
-    {
-        if (!m_hasJoint || GetComponent<CharacterJoint>() != null)
-        {
-            return;
-        }
-        CharacterJoint joint = gameObject.AddComponent<CharacterJoint>();
-        joint.connectedBody = m_connectedBody;
-        joint.anchor = m_anchor;
-        joint.axis = m_axis;
-        joint.swingAxis = m_swingAxis;
-        joint.lowTwistLimit = m_lowTwistLimit;
-        joint.highTwistLimit = m_highTwistLimit;
-        joint.swing1Limit = m_swing1Limit;
-        joint.swing2Limit = m_swing2Limit;
     }
 }
 

@@ -174,22 +174,4 @@ public class CharacterStats : MonoBehaviour
         }
         m_health = Mathf.Max(0f, m_health - _damage);
     }
-
-    /// <summary>Total of <paramref name="_damages"/> after each type's percent resistance.</summary>
-    public float GetDamageAfterResistance(DamageType[] _damages)
-    {
-        float total = 0f;
-        foreach (DamageType d in _damages)
-        {
-            if (d == null)
-            {
-                continue;
-            }
-            int type = (int)d.Type;
-            float resist = type >= 0 && type < m_damageResistance.Length && m_damageResistance[type] != null
-                ? m_damageResistance[type].CurrentValue : 0f;
-            total += d.Damage * Mathf.Clamp01(1f - resist / 100f);
-        }
-        return total;
-    }
 }

@@ -56,8 +56,6 @@ public class DamageList
 
     public float TotalDamage => Sum(List);
 
-    public void Add(DamageType _damage) => List.Add(_damage);
-
     public void Clear() => List.Clear();
 
     public DamageList Clone()
@@ -182,22 +180,18 @@ public class ShootProjectile : Effect
 {
     public enum TargetTypes
     {
-        Enemies,
-        Direction
+        Enemies
     }
 
     public enum CastPositionType
     {
-        Local,
-        Transform,
-        Target
+        Local
     }
 
     /// <summary>One shot of a volley.</summary>
     [Serializable]
     public class ProjectileShot
     {
-        public float AngleOffset;
     }
 
     public Projectile BaseProjectile;
@@ -238,7 +232,6 @@ public class ShootProjectile : Effect
             Projectile p = Instantiate(BaseProjectile, _parent);
             p.name = BaseProjectile.name;
             p.gameObject.SetActive(false);
-            p.m_shooter = this;
             pool[i] = p;
         }
         m_subEffects = pool;
@@ -254,7 +247,6 @@ public class ShootProjectile : Effect
         {
             return;
         }
-        Character target = _infos != null && _infos.Length > 0 ? _infos[0] as Character : null;
         Transform cast = OverrideCastPos != null ? OverrideCastPos : transform;
         Vector3 dir = _infos != null && _infos.Length > 2 && _infos[2] is Vector3 d && d.sqrMagnitude > 0f ? d.normalized : cast.forward;
         Character owner = _affectedCharacter != null ? _affectedCharacter
@@ -264,14 +256,14 @@ public class ShootProjectile : Effect
             Projectile p = sub as Projectile;
             if (p != null && !p.InFlight)
             {
-                p.Shoot(owner, cast.position, dir, TargetingMode == TargetTypes.Enemies ? target : null, ProjectileForce);
+                p.Shoot(owner, cast.position, dir, ProjectileForce);
             }
         }
     }
 }
 
 /// <summary>
-/// A projectile: flies (homing on its target when it has one), explodes on the first other live character it
+/// A projectile: flies straight, explodes on the first other live character it
 /// touches or when its lifespan runs out, runs its own effects on the hit character and sends "OnExplodeDone"
 /// with [hit character or null, position, direction] to its GameObject, then goes back to its pool.
 /// </summary>
@@ -281,8 +273,7 @@ public class Projectile : MonoBehaviour
     public float Radius = 0.6f;
     /// <summary>Time of the last shot (-1 = never shot).</summary>
     public float m_lastShootTime = -1f;
-    [NonSerialized] public ShootProjectile m_shooter;
-    [NonSerialized] Character m_owner, m_target;
+    [NonSerialized] Character m_owner;
     [NonSerialized] Transform m_poolParent;
     [NonSerialized] Vector3 m_direction;
     [NonSerialized] float m_speed;
@@ -291,10 +282,9 @@ public class Projectile : MonoBehaviour
     public bool InFlight => m_inFlight;
 
     /// <summary>Launches the projectile.</summary>
-    public void Shoot(Character _owner, Vector3 _from, Vector3 _direction, Character _target, float _speed)
+    public void Shoot(Character _owner, Vector3 _from, Vector3 _direction, float _speed)
     {
         m_owner = _owner;
-        m_target = _target;
         m_direction = _direction;
         m_speed = Mathf.Max(0.1f, _speed);
         m_poolParent = transform.parent;
@@ -310,14 +300,6 @@ public class Projectile : MonoBehaviour
         if (!m_inFlight)
         {
             return;
-        }
-        if (m_target != null && m_target.Alive)
-        {
-            Vector3 to = m_target.CenterPosition - transform.position;
-            if (to.sqrMagnitude > 0.0001f)
-            {
-                m_direction = to.normalized;
-            }
         }
         transform.position += m_direction * m_speed * Time.deltaTime;
         Character hit = FindHit();

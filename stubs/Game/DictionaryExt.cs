@@ -11,10 +11,7 @@ public class DictionaryExt<TKey, TValue>
     /// <summary>Number of entries.</summary>
     public int Count => m_keys.Count;
 
-    /// <summary>The keys, in insertion order.</summary>
-    public List<TKey> Keys => m_keys;
-
-    /// <summary>The values, in the order of <see cref="Keys"/>.</summary>
+    /// <summary>The values, in insertion order.</summary>
     public List<TValue> Values => m_values;
 
     /// <summary>The value under a key; setting adds or replaces.</summary>

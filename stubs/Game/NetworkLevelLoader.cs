@@ -1,10 +1,9 @@
 // Stand-in for the game's level loader, menu manager and save manager. RequestSwitchArea runs the area switch as
 // a coroutine: delay, master loading screen, sound players cleared, players kept in DontDestroyOnLoad, a Single
-// load (onSceneLoadingDone), players placed at the spawn point, characters' start-up awaited, a save
+// load (onSceneLoadingDone), characters' start-up awaited, a save
 // (onGameplayLoadingDone), the screen held until SetContinueAfterLoading (the keypress), OnResumeAfterLoading.
 // An exception inside the switch ends it where it stands, as in the game.
 using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Events;
@@ -20,7 +19,7 @@ public class NetworkLevelLoader : MonoBehaviour
 
     /// <summary>Raised when the scene of a switch has loaded.</summary>
     public event UnityAction onSceneLoadingDone;
-    /// <summary>Raised when the players are placed and the scene's characters are started.</summary>
+    /// <summary>Raised when the scene's characters are started.</summary>
     public event UnityAction onGameplayLoadingDone;
     /// <summary>Raised when the loading screen is passed and play resumes.</summary>
     public event UnityAction OnResumeAfterLoading;
@@ -47,8 +46,8 @@ public class NetworkLevelLoader : MonoBehaviour
     public void SetContinueAfterLoading() => ContinueAfterLoading = true;
 
     /// <summary>
-    /// Switches the party to <paramref name="_levelName"/> after <paramref name="_delay"/> seconds, placing the
-    /// players at spawn point <paramref name="_spawnPoint"/>. Ignored (with a warning) while a switch runs.
+    /// Switches the party to <paramref name="_levelName"/> after <paramref name="_delay"/> seconds, the players
+    /// where they stand. Ignored (with a warning) while a switch runs.
     /// </summary>
     public void RequestSwitchArea(string _levelName, int _spawnPoint, float _delay, bool _skipSave)
     {
@@ -83,7 +82,7 @@ public class NetworkLevelLoader : MonoBehaviour
         {
             Global.AudioManager.ClearPlayers();
         }
-        List<Character> players = KeepPlayers();
+        KeepPlayers();
 
         AsyncOperation load = SceneManager.LoadSceneAsync(_levelName, LoadSceneMode.Single);
         if (load == null)
@@ -101,7 +100,6 @@ public class NetworkLevelLoader : MonoBehaviour
 
         IsGameplayLoading = true;
         yield return null;
-        PlacePlayers(players, _spawnPoint);
         float waitStart = Time.realtimeSinceStartup;
         while (CharacterManager.Instance != null && !CharacterManager.Instance.IsAllCharactersInitialized
                && Time.realtimeSinceStartup - waitStart < CharacterInitTimeout)
@@ -140,13 +138,12 @@ public class NetworkLevelLoader : MonoBehaviour
     }
 
     /// <summary>Moves every player character to DontDestroyOnLoad so it survives the load.</summary>
-    static List<Character> KeepPlayers()
+    static void KeepPlayers()
     {
-        var players = new List<Character>();
         CharacterManager manager = CharacterManager.Instance;
         if (manager == null)
         {
-            return players;
+            return;
         }
         for (int i = 0; i < manager.PlayerCharacters.Count; i++)
         {
@@ -160,42 +157,8 @@ public class NetworkLevelLoader : MonoBehaviour
                 c.transform.SetParent(null, true);
             }
             DontDestroyOnLoad(c.gameObject);
-            players.Add(c);
-        }
-        return players;
-    }
-
-    /// <summary>Places the players at the spawn point of the given index (else the first, else the origin), a metre apart.</summary>
-    static void PlacePlayers(List<Character> _players, int _spawnPoint)
-    {
-        SpawnPoint spawn = null;
-        foreach (SpawnPoint candidate in FindObjectsOfType<SpawnPoint>())
-        {
-            if (candidate.Index == _spawnPoint || spawn == null)
-            {
-                spawn = candidate;
-            }
-            if (candidate.Index == _spawnPoint)
-            {
-                break;
-            }
-        }
-        Vector3 position = spawn != null ? spawn.transform.position : Vector3.zero;
-        Quaternion rotation = spawn != null ? spawn.transform.rotation : Quaternion.identity;
-        for (int i = 0; i < _players.Count; i++)
-        {
-            if (_players[i] != null)
-            {
-                _players[i].Teleport(position + Vector3.right * i, rotation);
-            }
         }
     }
-}
-
-/// <summary>Where players arrive in a scene; <see cref="Index"/> is the spawn point number of a switch.</summary>
-public class SpawnPoint : MonoBehaviour
-{
-    public int Index;
 }
 
 /// <summary>The game's menus; here only the master loading screen.</summary>

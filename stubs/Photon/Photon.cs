@@ -54,8 +54,8 @@ public class NetworkingPeer
             }
             if (listed != null)
             {
-                Debug.LogError("PhotonView ID duplicate found: " + netView.viewID + ". New: " + netView.name
-                    + " old: " + listed.name + ". Destroying old entry, adding new.");
+                Debug.LogError("[PHOTON] view id " + netView.viewID + " is already listed for '" + listed.name
+                    + "': '" + netView.name + "' takes its place and the listed object is destroyed.");
                 listed.removedFromLocalViewList = true;
                 Object.Destroy(listed.gameObject);
             }

@@ -12,7 +12,7 @@ namespace UnityEngine.AI
         /// <summary>Always hits, at the point itself.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
     }
@@ -21,22 +21,16 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public bool hit { get; set; }
     }
 
     public enum NavMeshPathStatus
     {
-        PathComplete,
-        PathPartial,
-        PathInvalid
+        PathComplete
     }
 
     public enum ObstacleAvoidanceType
     {
         NoObstacleAvoidance,
-        LowQualityObstacleAvoidance,
-        MedQualityObstacleAvoidance,
-        GoodQualityObstacleAvoidance,
         HighQualityObstacleAvoidance
     }
 
@@ -68,9 +62,6 @@ namespace UnityEngine.AI
 
         /// <summary>True while enabled on an active object (every point is on the mesh).</summary>
         public bool isOnNavMesh => isActiveAndEnabled;
-
-        /// <summary>Straight-line distance left to the destination (0 without a path).</summary>
-        public float remainingDistance => hasPath ? Vector3.Distance(nextPosition, m_destination) : 0f;
 
         /// <summary>The simulated position: the transform's while updatePosition is on.</summary>
         public Vector3 nextPosition

@@ -8,7 +8,6 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public bool mute { get; set; }
-        public float volume { get; set; } = 1f;
     }
 
     /// <summary>An animation controller (plain data: values kept in a table, triggers latched).</summary>
@@ -27,7 +26,6 @@ namespace UnityEngine
         }
 
         public void SetBool(string name, bool value) => m_values[name] = value;
-        public bool GetBool(string name) => m_values.TryGetValue(name, out object v) && v is bool b && b;
         public void SetFloat(string name, float value) => m_values[name] = value;
         public float GetFloat(string name) => m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetTrigger(string name) => m_values[name] = true;
@@ -41,21 +39,14 @@ namespace UnityEngine
 
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate,
-        CullUpdateTransforms,
-        CullCompletely
+        AlwaysAnimate
     }
 
-    /// <summary>A particle emitter (plain data: Play/Stop flip isPlaying; particleCount is settable).</summary>
+    /// <summary>A particle emitter (plain data: Stop clears isPlaying; particleCount is settable).</summary>
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
         public int particleCount { get; set; }
-
-        public void Play(bool withChildren = true)
-        {
-            isPlaying = true;
-        }
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {

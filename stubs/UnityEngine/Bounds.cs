@@ -9,11 +9,9 @@ namespace UnityEngine
     {
         public Bounds(Vector3 center, Vector3 size)
         {
-            this.center = center;
             extents = size * 0.5f;
         }
 
-        public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
 
         public Vector3 size
@@ -21,7 +19,5 @@ namespace UnityEngine
             get => extents * 2f;
             set => extents = value * 0.5f;
         }
-
-        public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the engine's UnityEngine.Component and UnityEngine.Behaviour: a part attached to a GameObject.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -46,12 +45,6 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get => gameObject.tag;
-            set => gameObject.tag = value;
-        }
-
         internal void CheckAlive()
         {
             if (m_destroyed || m_gameObject is null)
@@ -62,12 +55,9 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {

@@ -90,8 +90,6 @@ namespace UnityEngine
     {
         public bool isDone { get; private set; }
 
-        public float progress => isDone ? 1f : 0f;
-
         internal void Complete() => isDone = true;
     }
 }

@@ -14,10 +14,6 @@ namespace UnityEngine
         internal SceneData m_scene;
 
         /// <summary>A new active GameObject in the active scene (or in the scene being built).</summary>
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -38,8 +34,6 @@ namespace UnityEngine
                 return m_transform;
             }
         }
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
@@ -138,19 +132,6 @@ namespace UnityEngine
         {
             results.Clear();
             results.AddRange(Collect<T>(true, includeInactive, false));
-        }
-
-        /// <summary>The first T on this object or its parents (active ones only).</summary>
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; !(t is null); t = t.m_parent)
-            {
-                if (t.m_gameObject.activeInHierarchy && t.m_gameObject.GetComponent(typeof(T)) is T found)
-                {
-                    return found;
-                }
-            }
-            return default(T);
         }
 
         T[] Collect<T>(bool children, bool includeInactive, bool firstOnly)

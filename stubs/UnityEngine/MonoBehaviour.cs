@@ -36,14 +36,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.m_owner == this)
-            {
-                routine.Stop();
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in m_coroutines.ToArray())

@@ -35,8 +35,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_instanceId;
 
-        public override string ToString() => name + " (" + GetType().FullName + ")";
-
         public override bool Equals(object other)
         {
             var o = other as Object;
@@ -59,11 +57,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsDead(o);
 
         /// <summary>A copy of <paramref name="original"/> (for a GameObject or component: its whole tree).</summary>
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)Cloner.Clone(original, null, null, null);
-        }
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)Cloner.Clone(original, parent, null, null);
@@ -134,13 +127,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>First object of type T on an active GameObject in a scene (or a live non-scene object).</summary>
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            List<Object> found = Found(typeof(T));
-            return found.Count > 0 ? (T)found[0] : null;
-        }
-
+        /// <summary>The objects of type T on active GameObjects in a scene (and the live non-scene ones).</summary>
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return ToArray<T>(Found(typeof(T)));

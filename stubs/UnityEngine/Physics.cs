@@ -87,8 +87,6 @@ namespace UnityEngine
     /// <summary>A physics body (plain data; nothing is simulated).</summary>
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public Vector3 velocity { get; set; }
     }
 
     /// <summary>A ragdoll joint (plain data).</summary>
@@ -107,6 +105,5 @@ namespace UnityEngine
     /// <summary>A joint limit.</summary>
     public struct SoftJointLimit
     {
-        public float limit { get; set; }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the engine's rendering types: renderers, meshes, materials, shaders, textures, cameras, light probes,
 // render settings and the screen, as plain data holders (nothing is drawn).
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -82,20 +81,9 @@ namespace UnityEngine
         public Shader shader { get; set; }
     }
 
-    /// <summary>A shader, known by name.</summary>
+    /// <summary>A shader.</summary>
     public sealed class Shader : Object
     {
-        static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
-
-        /// <summary>The shader of that name (made on first request).</summary>
-        public static Shader Find(string name)
-        {
-            if (!s_shaders.TryGetValue(name, out Shader s) || s == null)
-            {
-                s_shaders[name] = s = new Shader { name = name };
-            }
-            return s;
-        }
     }
 
     /// <summary>Base of textures.</summary>
@@ -108,14 +96,7 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth)
         {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
         }
-
-        public int width { get; set; }
-        public int height { get; set; }
-        public int depth { get; set; }
 
         public void Release()
         {

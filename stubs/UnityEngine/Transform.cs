@@ -31,8 +31,6 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         /// <summary>Moves this transform under <paramref name="p"/> (or to the root of its scene when null).</summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {

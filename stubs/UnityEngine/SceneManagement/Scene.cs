@@ -1,5 +1,4 @@
 // Stand-in for the engine's UnityEngine.SceneManagement.Scene: a handle onto a loaded (or loading) scene.
-using System;
 
 namespace UnityEngine.SceneManagement
 {
@@ -11,7 +10,7 @@ namespace UnityEngine.SceneManagement
     }
 
     /// <summary>A scene; invalid once unloaded.</summary>
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         internal Scene(int handle)
         {
@@ -23,11 +22,6 @@ namespace UnityEngine.SceneManagement
         public int handle { get; }
 
         public string name => Data?.name;
-
-        public string path => Data?.path;
-
-        /// <summary>Index in the build settings, -1 when not from the build list.</summary>
-        public int buildIndex => Data?.buildIndex ?? -1;
 
         public bool isLoaded => Data?.loaded ?? false;
 
@@ -41,13 +35,6 @@ namespace UnityEngine.SceneManagement
             SceneData d = Data;
             return d == null ? new GameObject[0] : SceneManager.RootsOf(d).ToArray();
         }
-
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
-        public bool Equals(Scene other) => handle == other.handle;
-        public override bool Equals(object other) => other is Scene s && Equals(s);
-        public override int GetHashCode() => handle;
-        public override string ToString() => name ?? "(invalid scene)";
     }
 
     /// <summary>Stand-in bookkeeping of one scene instance.</summary>
@@ -56,7 +43,6 @@ namespace UnityEngine.SceneManagement
         public int handle;
         public string name;
         public string path;
-        public int buildIndex = -1;
         public bool loaded;
         public bool unloading;
     }

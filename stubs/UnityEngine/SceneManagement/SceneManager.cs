@@ -59,17 +59,6 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new Scene(ActiveData.handle);
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = scene.Data;
-            if (d == null || !d.loaded || d == s_dontDestroy)
-            {
-                return false;
-            }
-            s_active = d;
-            return true;
-        }
-
         public static Scene GetSceneAt(int index) => new Scene(s_scenes[index].handle);
 
         /// <summary>A loaded (or loading) scene by name or path; invalid when none.</summary>
@@ -77,12 +66,6 @@ namespace UnityEngine.SceneManagement
         {
             SceneData d = s_scenes.Find(s => s.name == name || s.path == name);
             return d == null ? default(Scene) : new Scene(d.handle);
-        }
-
-        /// <summary>Loads a build-settings scene at the start of the next frame (as the engine does).</summary>
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            LoadSceneAsync(sceneName, mode);
         }
 
         /// <summary>Starts loading a build-settings scene; it completes at the start of the next frame (null when unknown).</summary>
@@ -94,7 +77,7 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings.");
                 return null;
             }
-            SceneData d = NewData(s_build[i].Name, PathOf(i), i);
+            SceneData d = NewData(s_build[i].Name, PathOf(i));
             return Queue(new PendingOp { Scene = d, Load = s_build[i], Mode = mode });
         }
 
@@ -136,7 +119,7 @@ namespace UnityEngine.SceneManagement
             {
                 if (s_active == null)
                 {
-                    s_active = NewData("Untitled", "", -1);
+                    s_active = NewData("Untitled", "");
                     s_active.loaded = true;
                 }
                 return s_active;
@@ -164,9 +147,9 @@ namespace UnityEngine.SceneManagement
             return roots;
         }
 
-        static SceneData NewData(string name, string path, int buildIndex)
+        static SceneData NewData(string name, string path)
         {
-            var d = new SceneData { handle = s_nextHandle++, name = name, path = path, buildIndex = buildIndex };
+            var d = new SceneData { handle = s_nextHandle++, name = name, path = path };
             s_scenes.Add(d);
             return d;
         }
