@@ -82,10 +82,10 @@ namespace UnityEngine
         /// <summary>Runs frames until <paramref name="done"/> is true or <paramref name="maxSeconds"/> passed; returns done().</summary>
         public static bool RunUntil(Func<bool> done, float maxSeconds, float delta = DefaultDelta)
         {
-            double end = Time.s_unscaledTime + maxSeconds;
+            double end = Time.s_time + maxSeconds;
             while (!done())
             {
-                if (Time.s_unscaledTime >= end)
+                if (Time.s_time >= end)
                 {
                     return false;
                 }
