@@ -1,5 +1,6 @@
 // Stand-in for the game's creature AI: CharacterAI runs one of its states (found under m_aiStatesRoot); wander
-// follows an optional transform and engages enemies (other factions), combat chases the locked character. Also targeting (a lock on a character's locking point) and the squad classes.
+// follows an optional transform and engages enemies (other factions), combat chases the locked character. Also
+// targeting (a lock on a character's locking point) and the squad classes.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;

@@ -263,9 +263,9 @@ public class ShootProjectile : Effect
 }
 
 /// <summary>
-/// A projectile: flies straight, explodes on the first other live character it
-/// touches or when its lifespan runs out, runs its own effects on the hit character and sends "OnExplodeDone"
-/// with [hit character or null, position, direction] to its GameObject, then goes back to its pool.
+/// A projectile: flies straight, explodes on the first other live character it touches or when its lifespan
+/// runs out, runs its own effects on the hit character and sends "OnExplodeDone" with [hit character or null,
+/// position, direction] to its GameObject, then goes back to its pool.
 /// </summary>
 public class Projectile : MonoBehaviour
 {
