@@ -196,7 +196,10 @@ public class AmbienceSound : MonoBehaviour
 
     /// <summary>Per-frame update: keeps the source on the sound.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void OnUpdate()
+    protected virtual void OnUpdate() => KeepSourceOnSound();
+
+    /// <summary>Moves the source (when there is one) onto the sound.</summary>
+    protected void KeepSourceOnSound()
     {
         if (!ReferenceEquals(m_audioSource, null))
         {
@@ -208,7 +211,7 @@ public class AmbienceSound : MonoBehaviour
 /// <summary>An ambience heard around a point; waits while there is no local player.</summary>
 public class AmbienceZone : AmbienceSound
 {
-    /// <summary>Per-frame update: waits for a local player, then updates as an ambience sound.</summary>
+    /// <summary>Per-frame update: waits for a local player, then keeps the source on the zone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnUpdate()
     {
@@ -221,7 +224,7 @@ public class AmbienceZone : AmbienceSound
             }
             return;
         }
-        base.OnUpdate();
+        KeepSourceOnSound();
     }
 }
 

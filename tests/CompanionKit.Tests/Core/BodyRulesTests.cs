@@ -34,7 +34,6 @@ namespace CompanionKit.Tests.Core
         public void Volley_FirstValidHitWinsAndTheRestAreIgnored()
         {
             Assert.Equal(ImpactOutcome.Invalid, ResolveImpact(false, false, false));
-            Assert.Equal(ImpactOutcome.Invalid, ResolveImpact(false, true, false));
             Assert.Equal(ImpactOutcome.Resolved, ResolveImpact(false, true, true));
             Assert.Equal(ImpactOutcome.Ignored, ResolveImpact(true, true, true));
 

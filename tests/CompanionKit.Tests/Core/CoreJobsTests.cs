@@ -75,7 +75,7 @@ namespace CompanionKit.Tests.Core
         }
 
         [Fact]
-        public void CombatTargetPolicy_DropsAStaleOrderAndSkipsAnEcho()
+        public void CombatTargetPolicy_DropsAStaleOrderDefendsTheAnchorAndSkipsAnEcho()
         {
             var stale = CombatTargetPolicy.Decide(new CombatTargetFacts
             {
@@ -84,13 +84,15 @@ namespace CompanionKit.Tests.Core
             Assert.Equal(CombatTargetSource.None, stale.Source);
             Assert.True(stale.DropCommandedOrder);
 
-            var echo = CombatTargetPolicy.Decide(new CombatTargetFacts
+            var echo = new CombatTargetFacts
             {
                 AnchorDefendExists = true, AnchorDefendIsEcho = true, AnchorDefendDistance = 3f,
                 PlayerInCombat = true, PlayerEngagedExists = true, PlayerEngagedDistance = 10f,
                 AggroRange = 15f, CombatLeashDistance = 30f,
-            });
-            Assert.Equal(CombatTargetSource.PlayerEngaged, echo.Source);
+            };
+            Assert.Equal(CombatTargetSource.PlayerEngaged, CombatTargetPolicy.Decide(echo).Source);
+            echo.AnchorDefendIsEcho = false;
+            Assert.Equal(CombatTargetSource.AnchorDefend, CombatTargetPolicy.Decide(echo).Source);
         }
 
         [Fact]

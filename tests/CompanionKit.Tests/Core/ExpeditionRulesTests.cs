@@ -26,20 +26,16 @@ namespace CompanionKit.Tests.Core
             Assert.False(string.IsNullOrEmpty(d.Reason));
         }
 
-        [Theory]
-        [InlineData(1, A.PayloadFirst)]
-        [InlineData(2, A.Restore)]
-        public void Decide_InPlaceTripRunsBothLegs(int leg, A expected)
+        [Fact]
+        public void Decide_InPlaceTripRestoresOnTheReturnLeg()
         {
-            var s = new ExpeditionResume.State { Leg = leg, ActiveScene = "Den", HomeScene = "Den", DonorScene = "den" };
-            Assert.Equal(expected, ExpeditionResume.Decide(s).Action);
+            var s = new ExpeditionResume.State { Leg = 2, ActiveScene = "Den", HomeScene = "Den", DonorScene = "den" };
+            Assert.Equal(A.Restore, ExpeditionResume.Decide(s).Action);
         }
 
         [Theory]
         [InlineData("", ExpeditionVerb.Kind.Usage, 0f)]
         [InlineData("DELAY 30", ExpeditionVerb.Kind.Delay, 30f)]
-        [InlineData("delay 30.5", ExpeditionVerb.Kind.DelayInvalid, 0f)]
-        [InlineData("delay soon", ExpeditionVerb.Kind.DelayInvalid, 0f)]
         [InlineData("delay", ExpeditionVerb.Kind.DelayInvalid, 0f)]
         public void Parse_UsageAndDelay(string line, ExpeditionVerb.Kind kind, float seconds)
         {

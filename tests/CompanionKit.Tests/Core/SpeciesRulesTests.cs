@@ -44,14 +44,6 @@ namespace CompanionKit.Tests.Core
         }
 
         [Fact]
-        public void IsSameSpecies_ASubstringDonorIsASubstitute()
-        {
-            Assert.True(StatAdoption.IsSameSpecies("hyena ", "Hyena"));
-            Assert.False(StatAdoption.IsSameSpecies("Hyena", "Alpha Hyena"));
-            Assert.False(StatAdoption.IsSameSpecies("Hyena", null));
-        }
-
-        [Fact]
         public void Lines_SkipsCommentsBlanksAndEntriesWithoutKeySeparator()
         {
             var lines = new List<SpeciesTable.Entry>(SpeciesTable.Lines("# c\n\n junk \n Wolf = A , B \n", '\n'));

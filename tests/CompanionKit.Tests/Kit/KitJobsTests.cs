@@ -137,6 +137,7 @@ namespace CompanionKit.Tests.Kit
             w.Run(6f);
             Assert.Same(wolfA, combat.CurrentTarget);
             Assert.Same(wolfA.transform, companion.Body.CombatTarget);
+            Assert.Same(wolfA, companion.Anchor.AI.TargetingSystem.LockedCharacter);
             Assert.InRange(Dist(companion.Body, wolfA), 0f, CompanionRuntime.DefaultSettings.AttackRange);
             Assert.True(wolfA.Health < 120f);
 
@@ -147,6 +148,7 @@ namespace CompanionKit.Tests.Kit
             Assert.True(companion.Stance.Passive);
             Assert.Null(combat.CurrentTarget);
             Assert.Null(companion.Body.CombatTarget);
+            w.Expect("[ANCHOR] released 'Wolf's reciprocal lock on the anchor.");
             Assert.Equal(health, wolfA.Health);
         }
 

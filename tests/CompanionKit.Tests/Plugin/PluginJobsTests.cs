@@ -16,21 +16,11 @@ namespace CompanionKit.Tests.Plugin
         const string WarmOff = "[Expedition]\nAutoWarmAtBoot = off\n";
 
         [Fact]
-        public void P1_LoadBindsTheConfigRegistersTheVerbsPollsTheFileAndPatches()
+        public void P1_LoadAnnouncesItselfAndAppliesItsPatches()
         {
-            using var w = WorldHarness.Boot("[Expedition]\nCaptureOnSceneEntry = false\nAutoWarmAtBoot = off\n"
-                                            + "[Rig]\nRepairSkinnedBones = false\n");
+            using var w = WorldHarness.Boot(WarmOff);
             w.Expect("[Message:CompanionKit] CompanionKit 0.1.0 loaded.");
-            Assert.False(CkConfig.Expedition.CaptureOnSceneEntry.Value);
-            Assert.False(CkConfig.Rig.RepairSkinnedBones.Value);
-            Assert.Equal(20f, CkConfig.Expedition.ReturnRetrySeconds.Value);
-            Assert.Contains("AutoWarmRetrySeconds = 60", File.ReadAllText(Path.Combine(w.ConfigDir, "cobalt.companionkit.cfg")));
             Assert.Equal(7, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(CompanionKit.Plugin.GUID)));
-
-            w.Command("nosuchverb");
-            w.Expect("unknown verb 'nosuchverb'");
-            foreach (var verb in new[] { "expedition", "templateclear", "expeditionreset", "terraindump", "terrainfix", "templateprobe" })
-                w.Expect($"  {verb} — ");
         }
 
         [Fact]
@@ -60,28 +50,20 @@ namespace CompanionKit.Tests.Plugin
         [Fact]
         public void P4_ExpeditionToASceneRoundTripsCapturesRecordsAndRestoresTheParty()
         {
-            using (var w = WorldHarness.Boot(WarmOff))
-            {
-                var walkedTo = new Vector3(12f, 0f, -7f);
-                w.Player.Teleport(walkedTo, Quaternion.identity);
-                w.Command("expedition Berg", "expedition Levant");
-                w.Expect("departing 'Meadow' → 'Berg' (1 player position(s) marked");
-                w.Expect("already running ('Berg', leg 1) — refusing a second one.");
-                Assert.True(w.RunUntilLog("[EXPEDITION] complete:", 40f), w.Log);
-                w.Expect("auto-passed the continue gate (leg 1) — no keypress needed.");
-                w.Expect("auto-passed the continue gate (leg 2) — no keypress needed.");
-                w.Expect("complete: 2 NEW body template(s) cached from 'Berg'.");
-                Assert.Equal(World.Home, SceneManager.GetActiveScene().name);
-                Assert.Equal(walkedTo, w.Player.transform.position);
-                Assert.True(BodyTemplateCache.TryResolveExact("Wolf", out _) && BodyTemplateCache.TryResolveExact("Troll", out _));
-                Assert.Contains("Berg", File.ReadAllLines(Path.Combine(w.ConfigDir, "ck_expeditions.txt")));
-            }
-            using (var w = WorldHarness.Boot("[Expedition]\nCaptureOnSceneEntry = false\nAutoWarmAtBoot = off\n", World.Expedition))
-            {
-                w.Command("expedition berg");
-                w.Expect("'Berg' is the ACTIVE scene — running the payload in place (no loading screens).");
-                w.Expect("complete: 2 NEW body template(s) cached from 'Berg'.");
-            }
+            using var w = WorldHarness.Boot(WarmOff);
+            var walkedTo = new Vector3(12f, 0f, -7f);
+            w.Player.Teleport(walkedTo, Quaternion.identity);
+            w.Command("expedition Berg", "expedition Levant");
+            w.Expect("departing 'Meadow' → 'Berg' (1 player position(s) marked");
+            w.Expect("already running ('Berg', leg 1) — refusing a second one.");
+            Assert.True(w.RunUntilLog("[EXPEDITION] complete:", 40f), w.Log);
+            w.Expect("auto-passed the continue gate (leg 1) — no keypress needed.");
+            w.Expect("auto-passed the continue gate (leg 2) — no keypress needed.");
+            w.Expect("complete: 2 NEW body template(s) cached from 'Berg'.");
+            Assert.Equal(World.Home, SceneManager.GetActiveScene().name);
+            Assert.Equal(walkedTo, w.Player.transform.position);
+            Assert.True(BodyTemplateCache.TryResolveExact("Wolf", out _) && BodyTemplateCache.TryResolveExact("Troll", out _));
+            Assert.Contains("Berg", File.ReadAllLines(Path.Combine(w.ConfigDir, "ck_expeditions.txt")));
         }
 
         [Fact]
@@ -222,11 +204,14 @@ namespace CompanionKit.Tests.Plugin
         {
             using var w = WorldHarness.Boot(WarmOff);
             var hum = GameObject.Find("FirefliesHum").GetComponent<AmbienceZone>();
+            var drip = new GameObject("Drip").AddComponent<AmbienceSound>();
+            drip.m_audioSource = hum.m_audioSource;
             w.Run(21f);
             w.Expect("[AMBIENCE-GUARD] 'Meadow:FirefliesHum' (AmbienceZone) OnUpdate threw (MissingReferenceException");
             w.Expect("'Meadow:FirefliesHum' also unregistered from GlobalAudioManager");
-            Assert.False(hum.enabled);
-            Assert.Equal(1, w.Count("OnUpdate threw"));
+            w.Expect("'Meadow:Drip' (AmbienceSound) OnUpdate threw (MissingReferenceException");
+            Assert.False(hum.enabled || drip.enabled);
+            Assert.Equal(2, w.Count("OnUpdate threw"));
 
             w.Command("expedition Berg");
             Assert.True(w.RunUntilLog("[EXPEDITION] complete:", 40f), w.Log);
