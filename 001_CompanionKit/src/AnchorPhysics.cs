@@ -147,9 +147,11 @@ namespace CompanionKit
             Character anchor = Current;
 
             // A different anchor object means none of the recorded stamps or phantom flags apply
-            // to it; counters restart so the log reflects this anchor only.
+            // to it; counters restart so the log reflects this anchor only. The previous anchor,
+            // if it still exists, gets back the volumes Phantom switched off on it.
             if (!ReferenceEquals(_stampHost, anchor))
             {
+                if (_stampHost != null) { RestorePhantom(_stampHost); }
                 _stampHost = anchor;
                 _stamped.Clear();
                 _stamps = 0;

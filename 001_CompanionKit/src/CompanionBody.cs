@@ -195,9 +195,9 @@ namespace CompanionKit
                 CompanionRuntime.Log.LogMessage("[PUPPET] direct-drive ended — navmesh back under the goal; agent re-armed.");
             }
 
-            // Also re-places when the owner is beyond 50 m, which is well past the default 14 m
+            // Also re-places when the goal is beyond 50 m, which is well past the default 14 m
             // leash, so a far-off body teleports instead of walking.
-            if (!_agent.isOnNavMesh || ownerDist > 50f)
+            if (!_agent.isOnNavMesh || dist > 50f)
             {
                 // Off the mesh or far away: re-place onto the goal polygon, throttled.
                 if (Time.time - _warpCd > 0.4f)

@@ -16,6 +16,8 @@ namespace CompanionKit
     public static class ExpeditionManifest
     {
         private static System.Collections.Generic.List<string> _scenes;
+        // Set while the manifest file could not be read; the next call reads it again.
+        private static bool _readFailed;
 
         private static string PathFor()
         {
@@ -37,9 +39,11 @@ namespace CompanionKit
 
         private static void EnsureLoaded()
         {
-            // The manifest is loaded once per process. Later changes to the files on disk are not
-            // re-read, and _scenes is never null after this method runs.
-            if (_scenes != null) return;
+            // The manifest is loaded once per process, or again after a failed read. Later changes
+            // to the files on disk are not re-read, and _scenes is never null after this method runs.
+            if (_scenes != null && !_readFailed) return;
+            // Scenes recorded while the file could not be read, merged into the list read now.
+            var held = _scenes;
             try
             {
                 var path = PathFor();
@@ -66,13 +70,17 @@ namespace CompanionKit
                         "but no longer read.");
                 }
                 else _scenes = new System.Collections.Generic.List<string>();
+                _readFailed = false;
+                if (held != null) foreach (var s in held) ExpeditionLog.Append(_scenes, s);
             }
             catch (Exception e)
             {
                 CompanionRuntime.Log.LogWarning($"[EXPEDITION] manifest read failed: {e.Message}");
-                // If reading fails, the in-memory list starts empty. The next Record then
-                // overwrites ck_expeditions.txt with only the scenes recorded from that point on.
-                _scenes = new System.Collections.Generic.List<string>();
+                // If reading fails, the scenes held so far (those read from the legacy file when
+                // only the migration write failed) stand in, and Record writes nothing until a
+                // later read succeeds, so the file's entries are never overwritten.
+                _scenes = held ?? _scenes ?? new System.Collections.Generic.List<string>();
+                _readFailed = true;
             }
         }
 
@@ -81,7 +89,7 @@ namespace CompanionKit
             EnsureLoaded();
             // Append returning false, for a duplicate or rejected scene, skips the disk write
             // entirely.
-            if (!ExpeditionLog.Append(_scenes, scene)) return;
+            if (!ExpeditionLog.Append(_scenes, scene) || _readFailed) return;
             try
             {
                 // The whole list is rewritten on every new scene. If the write fails, the
@@ -464,6 +472,8 @@ namespace CompanionKit
                         "the teardown line above.");
                     return;
                 }
+                // Without a plug-in host to defer on, the next trip starts at once.
+                if (Plugin.Instance == null) { WarmChain(scenes, index + 1); return; }
                 ((MonoBehaviour)Plugin.Instance).StartCoroutine(WarmChainNext(scenes, index + 1));
             });
             // BeginTrip returning false means the callback never runs, so this branch is the only

@@ -10,7 +10,7 @@ using static CompanionKit.Tests.Kit.KitMod;
 namespace CompanionKit.Tests.Kit
 {
     /// <summary>The rules the kit's jobs rest on: the harvest chain's fallback, pinned donors, substitution
-    /// refusal, the leash recall and the commanded target beyond the combat leash.</summary>
+    /// refusal, the leash recall, the commanded target beyond the combat leash and a replaced Phantom anchor.</summary>
     [Collection(WorldHarness.Collection)]
     public class KitRulesTests
     {
@@ -113,6 +113,28 @@ namespace CompanionKit.Tests.Kit
             Assert.False(companion.Stance.Passive);
             Assert.Null(companion.Body.GetComponent<CompanionCombat>().CurrentTarget);
             Assert.Null(companion.Body.CombatTarget);
+        }
+
+        sealed class PhantomSettings : CompanionSettingsDefaults
+        {
+            public override CompanionKit.Core.AnchorCollisionMode AnchorPlayerCollision => CompanionKit.Core.AnchorCollisionMode.Phantom;
+        }
+
+        [Fact]
+        public void PhantomAnchorReplaced_GetsItsBlockingVolumesBack()
+        {
+            using var w = WorldHarness.Boot(startScene: World.Expedition);
+            Character wolfA = CharacterManager.Instance.GetCharacter("wolfA");
+            Character wolfB = CharacterManager.Instance.GetCharacter("wolfB");
+            Character anchor = wolfA;
+            var physics = new AnchorPhysics(() => anchor, () => new PhantomSettings());
+            physics.Sync();
+            Assert.False(wolfA.CharacterController.detectCollisions);
+
+            anchor = wolfB;
+            physics.Sync();
+            Assert.True(wolfA.CharacterController.detectCollisions);
+            Assert.False(wolfB.CharacterController.detectCollisions);
         }
     }
 }
