@@ -71,7 +71,10 @@ namespace CompanionKit
                 }
                 else _scenes = new System.Collections.Generic.List<string>();
                 _readFailed = false;
-                if (held != null) foreach (var s in held) ExpeditionLog.Append(_scenes, s);
+                // Scenes recorded while the file could not be read are written with the list now.
+                bool merged = false;
+                if (held != null) foreach (var s in held) merged |= ExpeditionLog.Append(_scenes, s);
+                if (merged) System.IO.File.WriteAllText(path, ExpeditionLog.Format(_scenes));
             }
             catch (Exception e)
             {
