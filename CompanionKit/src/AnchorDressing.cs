@@ -253,7 +253,7 @@ namespace CompanionKit
             CharacterBarManager anchorBarMgr = anchor.GetComponent<CharacterBarManager>();
             if (anchorBarMgr == null) return;
             anchorBarMgr.BarDisplayPrefab = null;
-            ((Behaviour)anchorBarMgr).enabled = false;
+            anchorBarMgr.enabled = false;
         }
     }
 

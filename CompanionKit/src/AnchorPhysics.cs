@@ -165,10 +165,9 @@ namespace CompanionKit
             AnchorCollisionMode mode = Cfg.AnchorPlayerCollision;
             if (!_modeKnown || mode != _lastMode)
             {
-                // Captured before _lastMode is overwritten so the log shows the old mode; on the
+                // Logged before _lastMode is overwritten so the log shows the old mode; on the
                 // very first Sync nothing is logged.
-                AnchorCollisionMode shown = _lastMode;
-                if (_modeKnown) { CompanionRuntime.Log.LogMessage($"{TagPhys} mode {shown} -> {mode} (live)."); }
+                if (_modeKnown) { CompanionRuntime.Log.LogMessage($"{TagPhys} mode {_lastMode} -> {mode} (live)."); }
                 _lastMode = mode;
                 _modeKnown = true;
             }

@@ -118,7 +118,7 @@ namespace CompanionKit
         // 18 = protectionAll, 19 = impactResistance, 20 = barrier.
         private static Stat[] Targets(CharacterStats st)
         {
-            int n = 9;
+            int n = CreatureAttributes.TypeCount;
             // 9 + 9 + 3 = 21 slots; a shorter game array leaves the missing slots null rather than
             // throwing.
             Stat[] t = new Stat[2 * n + 3];
@@ -136,7 +136,7 @@ namespace CompanionKit
         // The target per-stat values the overlay wants, in the same flat order as Targets().
         private static float[] Wants(CreatureAttributes eff)
         {
-            int n = 9;
+            int n = CreatureAttributes.TypeCount;
             float[] w = new float[2 * n + 3];
             for (int i = 0; i < n; i++)
             {
@@ -171,7 +171,7 @@ namespace CompanionKit
             }
             string[] groups = new[] { "resist", "protection" };
             Stat[] targets = Targets(Current.Stats);
-            int n = 9;
+            int n = CreatureAttributes.TypeCount;
             for (int i = 0; i < targets.Length; i++)
             {
                 if (targets[i] == null) { continue; }

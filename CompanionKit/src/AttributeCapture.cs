@@ -21,7 +21,7 @@ namespace CompanionKit;
 /// </summary>
 public static class AttributeCapture
 {
-    private const int TypeCount = 9;
+    private const int TypeCount = CreatureAttributes.TypeCount;
 
     private static readonly string[] TypeNames =
         { "Phys", "Ethereal", "Decay", "Electric", "Frost", "Fire", "Dark", "Light", "Raw" };
@@ -76,8 +76,7 @@ public static class AttributeCapture
             ProtectionAll = BaseOf(s.m_allDamageProtection),
         };
 
-        int n = TypeCount;
-        for (int i = 0; i < n; i++)
+        for (int i = 0; i < TypeCount; i++)
         {
             // Each stat array is bounds-checked on its own, so a shorter or null array leaves the
             // remaining slots at their default.

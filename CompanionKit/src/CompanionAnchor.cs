@@ -324,7 +324,7 @@ namespace CompanionKit
 
             // HandleDeath is combined into the existing OnDeath rather than replacing it, so the
             // game's own death handlers still run.
-            ch.OnDeath = (UnityEngine.Events.UnityAction)System.Delegate.Combine(ch.OnDeath, (UnityEngine.Events.UnityAction)HandleDeath);
+            ch.OnDeath += HandleDeath;
 
             // Per-anchor state is reset together with Current, so the watchdog, crit gate, combat
             // log and asserted lock start fresh for the new character.
@@ -462,10 +462,9 @@ namespace CompanionKit
             Vector3 anchorPos = Current.transform.position;
             if (Vector3.Distance(anchorPos, puppetPos) <= pinTeleport)
                 return;
-            Vector3 pinPos;
             // Nav sampling looks within 1.5 m of the puppet. With no hit, the raw puppet position
             // is used.
-            pinPos = NavProbe.SampleAtFeet(puppetPos, 1.5f, out Vector3 navPin) ? navPin : puppetPos;
+            Vector3 pinPos = NavProbe.SampleAtFeet(puppetPos, 1.5f, out Vector3 navPin) ? navPin : puppetPos;
             Current.Teleport(pinPos, Quaternion.identity);
             CompanionRuntime.Log.LogMessage(TagAnchor + " combat pin: anchor -> puppet at " + pinPos.ToString("F1") + " (bug-3 fix).");
         }
@@ -752,8 +751,7 @@ namespace CompanionKit
             // Unhooking HandleDeath before destroying means no respawn deadline is set and
             // OnAnchorDeath does not fire. Upkeep will then spawn a new anchor as soon as
             // _deadUntil has passed.
-            dying.OnDeath = (UnityEngine.Events.UnityAction)
-                System.Delegate.Remove(dying.OnDeath, (UnityEngine.Events.UnityAction)HandleDeath);
+            dying.OnDeath -= HandleDeath;
             try { dying.StartDestroy(); }
             catch (Exception ex) { CompanionRuntime.Log.LogWarning(TagAnchor + " destroy failed: " + ex.Message); }
             CompanionRuntime.Log.LogMessage(TagAnchor + " destroyed.");

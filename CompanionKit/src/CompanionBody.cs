@@ -132,7 +132,7 @@ namespace CompanionKit
                     _lastVoidLogAt = Time.unscaledTime;
                     var tp = Target.position;
                     CompanionRuntime.Log?.LogWarning($"[PUPPET] holding: player position ({tp.x:F1}, {tp.y:F1}, {tp.z:F1}) " +
-                        $"reads as void/staging (floor y={-3000f:F0}), so the body will not " +
+                        $"reads as void/staging (floor y={WorldPosition.VoidFloorY:F0}), so the body will not " +
                         "follow. If you are standing in a REAL place, this heuristic is misfiring (bug 33).");
                 }
                 Idle(); return;

@@ -355,7 +355,7 @@ namespace CompanionKit
             }
 
             // Transient blocks defer into a retrying coroutine.
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(WarmPass(mode, listed));
+            Plugin.Instance.StartCoroutine(WarmPass(mode, listed));
         }
 
         /// <summary>
@@ -477,7 +477,7 @@ namespace CompanionKit
                 }
                 // Without a plug-in host to defer on, the next trip starts at once.
                 if (Plugin.Instance == null) { WarmChain(scenes, index + 1); return; }
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(WarmChainNext(scenes, index + 1));
+                Plugin.Instance.StartCoroutine(WarmChainNext(scenes, index + 1));
             });
             // BeginTrip returning false means the callback never runs, so this branch is the only
             // place the chain ends after a refused start.

@@ -295,8 +295,8 @@ namespace CompanionKit
         {
             // The payload result is cast back; a failed harvest reaches onBody as a null body.
             return HarvestChain(sceneNames, creatureName,
-                src => (object)BodyFactory.BuildPuppet(src, player, false, rangedProjectileFilter,
-                                                          rangedSkillPrefabId, null),
+                src => BodyFactory.BuildPuppet(src, player, false, rangedProjectileFilter,
+                                                  rangedSkillPrefabId, null),
                 r => onBody((CompanionBody)r));
         }
 
@@ -342,8 +342,8 @@ namespace CompanionKit
                                           string rangedProjectileFilter = null, int rangedSkillPrefabId = 0)
         {
             return Harvest(sceneName, creatureName,
-                src => (object)BodyFactory.BuildPuppet(src, player, false, rangedProjectileFilter,
-                                                          rangedSkillPrefabId, null),
+                src => BodyFactory.BuildPuppet(src, player, false, rangedProjectileFilter,
+                                                  rangedSkillPrefabId, null),
                 r => onBody((CompanionBody)r));
         }
 

@@ -432,7 +432,7 @@ namespace CompanionKit
 
             try
             {
-                string stack = new System.Diagnostics.StackTrace(false)?.ToString();
+                string stack = new System.Diagnostics.StackTrace(false).ToString();
                 CompanionRuntime.Log.LogMessage($"[EXPEDITION][RESUME] #{_resumeCount} invoked from:\n{stack}");
             }
             catch (Exception ex)

@@ -169,14 +169,12 @@ namespace CompanionKit
 
                 // The clone keeps only Transform + the shooter; every other component goes.
                 var shooter = cloneGo.GetComponent<ShootProjectile>();
+                foreach (var c in cloneGo.GetComponents<Component>())
                 {
-                    foreach (var c in cloneGo.GetComponents<Component>())
-                    {
-                        // The Transform cannot be removed and the shooter is the one part that
-                        // must stay. Failures on other components are ignored, so some may remain.
-                        if (c is Transform || c == shooter) continue;
-                        try { UnityEngine.Object.DestroyImmediate(c); } catch { /* best effort */ }
-                    }
+                    // The Transform cannot be removed and the shooter is the one part that
+                    // must stay. Failures on other components are ignored, so some may remain.
+                    if (c is Transform || c == shooter) continue;
+                    try { UnityEngine.Object.DestroyImmediate(c); } catch { /* best effort */ }
                 }
                 // Checked after stripping, since removing other components may take the projectile
                 // reference with them.
@@ -365,7 +363,7 @@ namespace CompanionKit
                         // The array holds nine slots indexed by damage type. A type outside 0..8
                         // is dropped, and two entries of the same type add up, e.g. 10 + 5 gives
                         // 15.
-                        NativeDamage = new float[9];
+                        NativeDamage = new float[CreatureAttributes.TypeCount];
                         foreach (var d in damage.Damages)
                         {
                             int type = (int)d.Type;
