@@ -326,15 +326,15 @@ namespace CompanionKit
                 UnityEngine.Collider pBox = p.CharMoveBlockCollider;
                 // Counted per player, so each player's summary line reports only its own four
                 // pairs.
-                int okLine = 0;
+                int okCount = 0;
                 int total = 0;
-                sb.AppendLine($"{TagPhys}   " + Pair(anchorCc, pBox, "anchorCC<->playerBox", ref okLine, ref total));
-                sb.AppendLine($"{TagPhys}   " + Pair(pCc, anchorBox, "playerCC<->anchorBox", ref okLine, ref total));
-                sb.AppendLine($"{TagPhys}   " + Pair(anchorCc, pCc, "anchorCC<->playerCC", ref okLine, ref total));
-                sb.AppendLine($"{TagPhys}   " + Pair(anchorBox, pBox, "anchorBox<->playerBox", ref okLine, ref total));
+                sb.AppendLine($"{TagPhys}   " + Pair(anchorCc, pBox, "anchorCC<->playerBox", ref okCount, ref total));
+                sb.AppendLine($"{TagPhys}   " + Pair(pCc, anchorBox, "playerCC<->anchorBox", ref okCount, ref total));
+                sb.AppendLine($"{TagPhys}   " + Pair(anchorCc, pCc, "anchorCC<->playerCC", ref okCount, ref total));
+                sb.AppendLine($"{TagPhys}   " + Pair(anchorBox, pBox, "anchorBox<->playerBox", ref okCount, ref total));
                 sb.AppendLine(
-                    $"{TagPhys}   ignored {okLine}/{total} pair(s)" +
-                    (mode == AnchorCollisionMode.PassPlayer && okLine < total
+                    $"{TagPhys}   ignored {okCount}/{total} pair(s)" +
+                    (mode == AnchorCollisionMode.PassPlayer && okCount < total
                         ? " — NOT fully exempt: the anchor can still shove this player."
                         : mode == AnchorCollisionMode.PassPlayer ? " — the anchor cannot move this player." : ""));
             }

@@ -93,7 +93,7 @@ namespace CompanionKit
             // unloaded.
             if (_ghostSearched) return _ghostPrefab;
 
-            Character fallback = null;   // ghost-faction candidate
+            Character ghostFaction = null;   // ghost-faction candidate
             Character any = null;         // bare last resort
             foreach (var c in Resources.FindObjectsOfTypeAll<Character>())
             {
@@ -105,11 +105,11 @@ namespace CompanionKit
                 if (c.gameObject.scene.IsValid()) continue; // skip live scene instances
                 CompanionRuntime.Log.LogMessage($"[GHOST] candidate '{c.gameObject.name}' faction={c.Faction} legacyVisual={c.UseLegacyVisual}");
                 if (any == null) any = c;
-                if (fallback == null && c.Faction == Character.Factions.Ghost) fallback = c;
+                if (ghostFaction == null && c.Faction == Character.Factions.Ghost) ghostFaction = c;
             }
 
             // A Ghost-faction match wins; otherwise the first name match is used.
-            _ghostPrefab = fallback != null ? fallback : any;
+            _ghostPrefab = ghostFaction != null ? ghostFaction : any;
             if (_ghostPrefab == null)
             {
                 CompanionRuntime.Log.LogWarning("[GHOST] no ghost/spirit prefab found in Resources (stand-in unavailable) — will retry.");
@@ -538,15 +538,15 @@ namespace CompanionKit
         /// <summary>Destroy only the Item components, keeping their GameObjects (and visuals).</summary>
         private static void StripEquipmentGameplay(GameObject go)
         {
-            int keptBefore = 0;
+            int removed = 0;
             foreach (var item in go.GetComponentsInChildren<Item>(true))
             {
                 if (item == null) continue;
                 // The count rises only when the destroy did not throw.
-                try { UnityEngine.Object.DestroyImmediate(item); keptBefore++; } catch { }
+                try { UnityEngine.Object.DestroyImmediate(item); removed++; } catch { }
             }
-            if (keptBefore > 0)
-                CompanionRuntime.Log.LogMessage($"[CLONE] humanoid equipment strip: {keptBefore} Item component(s) removed (GameObjects kept).");
+            if (removed > 0)
+                CompanionRuntime.Log.LogMessage($"[CLONE] humanoid equipment strip: {removed} Item component(s) removed (GameObjects kept).");
         }
 
         /// <summary>Destroy in place every humanoid machinery component listed in

@@ -66,11 +66,11 @@ namespace CompanionKit
             {
                 return false;
             }
-            string _resolvedKey;
+            string resolvedKey;
             // Resolution may land on a different key than the one asked for. The out template can
             // come back null even when the resolver reports success, so both conditions are
             // checked.
-            if (!CompanionKit.Core.SpeciesTable.TryResolveKey(_cache, speciesId, out _resolvedKey, out template) || template == null)
+            if (!CompanionKit.Core.SpeciesTable.TryResolveKey(_cache, speciesId, out resolvedKey, out template) || template == null)
             {
                 return false;
             }
@@ -181,11 +181,11 @@ namespace CompanionKit
                 }
 
                 // Bug 24 — copy the ragdoll joints onto the clone, then check the rig — either outcome is logged.
-                string limbSeam = RagdollRig.RestoreJoints(src.gameObject, clone,
+                string jointSummary = RagdollRig.RestoreJoints(src.gameObject, clone,
                     (string w) => CompanionRuntime.Log.LogWarning("[TEMPLATE] ragdoll ('" + key + "'): " + w));
-                if (limbSeam != null)
+                if (jointSummary != null)
                 {
-                    CompanionRuntime.Log.LogMessage("[TEMPLATE] ragdoll ('" + key + "'): " + limbSeam + ".");
+                    CompanionRuntime.Log.LogMessage("[TEMPLATE] ragdoll ('" + key + "'): " + jointSummary + ".");
                 }
                 // The rig check runs after the joints are restored, so it audits the final clone.
                 RigCheck(src.gameObject, clone, key);

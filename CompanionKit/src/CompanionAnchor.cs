@@ -495,34 +495,34 @@ namespace CompanionKit
                     TagGlue, engaged ? "engaged" : "released", Cfg.GlueMode, combat));
             }
 
-            Vector3 ghostPos = body.transform.position;
-            float glueDist = anchorLive ? Vector3.Distance(Current.transform.position, ghostPos) : 0f;
-            CompanionKit.Core.AnchorGlueAction gAction = AnchorGlue.Decide(
+            Vector3 bodyPos = body.transform.position;
+            float glueDist = anchorLive ? Vector3.Distance(Current.transform.position, bodyPos) : 0f;
+            CompanionKit.Core.AnchorGlueAction glueAction = AnchorGlue.Decide(
                 Cfg.GlueMode, true, combat,
                 anchorLive,
                 !PhotonNetwork.isNonMasterClientInRoom,
-                CompanionRuntime.IsSanePosition(ghostPos) && (!anchorLive || CompanionRuntime.IsSanePosition(Current.transform.position)),
+                CompanionRuntime.IsSanePosition(bodyPos) && (!anchorLive || CompanionRuntime.IsSanePosition(Current.transform.position)),
                 ai != null && ai.NavMeshAgent != null && ai.NavMeshAgent.updatePosition,
                 glueDist);
 
-            if (gAction == AnchorGlueAction.None)
+            if (glueAction == AnchorGlueAction.None)
                 return;
 
             // Body facing is the flat yaw basis.
-            Vector3 bf = body.FacingDir;
+            Vector3 bodyFacing = body.FacingDir;
             // The facing is flattened to yaw so the weld point and rotation ignore pitch. A
             // near-zero facing (squared length ≤ 1e-6) keeps the anchor's current rotation instead
             // of calling LookRotation with a zero vector.
-            bf.y = 0f;
-            float flx, fly, flz;
-            AnchorGlue.WeldPosition(ghostPos.x, ghostPos.y, ghostPos.z, bf.x, bf.z, Cfg.GlueOffsetBehind,
-                out flx, out fly, out flz);
-            Vector3 want = new Vector3(flx, fly, flz);
-            Quaternion q = bf.sqrMagnitude > 1e-6f
-                ? Quaternion.LookRotation(bf.normalized, Vector3.up)
+            bodyFacing.y = 0f;
+            float weldX, weldY, weldZ;
+            AnchorGlue.WeldPosition(bodyPos.x, bodyPos.y, bodyPos.z, bodyFacing.x, bodyFacing.z, Cfg.GlueOffsetBehind,
+                out weldX, out weldY, out weldZ);
+            Vector3 want = new Vector3(weldX, weldY, weldZ);
+            Quaternion q = bodyFacing.sqrMagnitude > 1e-6f
+                ? Quaternion.LookRotation(bodyFacing.normalized, Vector3.up)
                 : Current.transform.rotation;
 
-            switch (gAction)
+            switch (glueAction)
             {
                 case AnchorGlueAction.Write:
                     Current.transform.SetPositionAndRotation(want, q);

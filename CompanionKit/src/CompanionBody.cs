@@ -141,8 +141,8 @@ namespace CompanionKit
             // Distance from the body to its owner, independent of the goal.
             float ownerDist = Vector3.Distance(transform.position, Target.position);
             // Goal: the combat target, else the follow post, else the owner.
-            Transform endAnchor = CombatTarget != null ? CombatTarget : FollowOverride != null ? FollowOverride : Target;
-            float dist = Vector3.Distance(transform.position, endAnchor.position);
+            Transform goal = CombatTarget != null ? CombatTarget : FollowOverride != null ? FollowOverride : Target;
+            float dist = Vector3.Distance(transform.position, goal.position);
 
             // Loaf steer point: only while plainly following the owner and no face window is active.
             bool steerActive = false;
@@ -168,21 +168,21 @@ namespace CompanionKit
             Vector3 spot;
             // Sampling within 2 m of the goal decides between agent driving and DirectDrive for
             // this frame.
-            bool nav = NavProbe.SampleAtFeet(endAnchor.position, 2f, out spot);
+            bool nav = NavProbe.SampleAtFeet(goal.position, 2f, out spot);
 
             // A sampled goal well above its anchor most likely hit a roof: log it.
-            if (nav && spot.y - endAnchor.position.y > 1.5f && Time.time - _roofLog > 2f)
+            if (nav && spot.y - goal.position.y > 1.5f && Time.time - _roofLog > 2f)
             {
                 _roofLog = Time.time;
                 CompanionRuntime.Log.LogMessage(
-                    $"[DESYNC] goalGround {spot.y - endAnchor.position.y:+0.0}m ABOVE goal '{endAnchor.name}': " +
-                    $"goal={endAnchor.position.ToString("F1")} sampled={spot.ToString("F1")} combat={CombatTarget != null}");
+                    $"[DESYNC] goalGround {spot.y - goal.position.y:+0.0}m ABOVE goal '{goal.name}': " +
+                    $"goal={goal.position.ToString("F1")} sampled={spot.ToString("F1")} combat={CombatTarget != null}");
             }
 
-            ReconDesync(endAnchor);
+            ReconDesync(goal);
 
             // No navmesh under the goal: transform-drive with raycast grounding.
-            if (!nav) { DirectDrive(endAnchor.position, CombatTarget != null); return; }
+            if (!nav) { DirectDrive(goal.position, CombatTarget != null); return; }
 
             // Navmesh is back under the goal after a direct drive: re-arm the agent in place.
             if (!_agent.enabled)
@@ -259,7 +259,7 @@ namespace CompanionKit
             }
 
             // Leash: measured against the follow post when set, else the owner.
-            var anchor = FollowOverride != null ? Vector3.Distance(transform.position, FollowOverride.position) : ownerDist;
+            var anchorDist = FollowOverride != null ? Vector3.Distance(transform.position, FollowOverride.position) : ownerDist;
             bool graced = CombatTarget == null && Time.time < _leashGraceUntil;
             float leash = CombatTarget != null || graced
                 ? Cfg.CombatLeashDistance : LeashDistance;
@@ -268,17 +268,17 @@ namespace CompanionKit
             bool warpBlocked = !_agent.pathPending && _agent.pathStatus != NavMeshPathStatus.PathComplete;
             // Grace is cleared as soon as the body is back inside the normal leash, so a long
             // grace window never outlasts the re-approach; a later GraceLeash call re-arms it.
-            if (graced && anchor <= LeashDistance) { _leashGraceUntil = -1f; graced = false; } // cleared by itself on re-approach
+            if (graced && anchorDist <= LeashDistance) { _leashGraceUntil = -1f; graced = false; } // cleared by itself on re-approach
             // Warps when past the active leash, or, while following without grace, when the path
             // cannot complete and the body is more than StopDistance + 2 m from its anchor (4.5 m
             // at the default 2.5).
-            if (anchor > leash || (CombatTarget == null && !graced && warpBlocked && anchor > StopDistance + 2f))
+            if (anchorDist > leash || (CombatTarget == null && !graced && warpBlocked && anchorDist > StopDistance + 2f))
             {
                 // Throttled to one attempt per 0.75 s; TryWarp resets _warpCd only when it
                 // actually warps, so a blocked attempt is retried on that same cadence.
                 if (Time.time - _warpCd > 0.75f) { TryWarp(8f, false); }
             }
-            else if (anchor <= leash && !warpBlocked) { _warpBlockedSince = -1f; } // back within range / nav resolved
+            else if (anchorDist <= leash && !warpBlocked) { _warpBlockedSince = -1f; } // back within range / nav resolved
 
             float animSpeed = _agent.velocity.magnitude;
             bool isMoving = animSpeed > 0.25f;
@@ -287,12 +287,12 @@ namespace CompanionKit
             if (animSpeed > DriveSpeed * 2f + 1f && Time.time - _velAnomalyLog > 2f)
             {
                 _velAnomalyLog = Time.time;
-                var selfP = CompanionRef?.Invoke();
-                float selfSep = selfP != null ? Vector3.Distance(transform.position, selfP.position) : -1f;
+                var anchorRef = CompanionRef?.Invoke();
+                float anchorSep = anchorRef != null ? Vector3.Distance(transform.position, anchorRef.position) : -1f;
                 CompanionRuntime.Log.LogWarning(
                     $"[VEL] anomaly: vel={animSpeed:F1} at drive speed {DriveSpeed:F1} — " +
                     $"desVel={_agent.desiredVelocity.magnitude:F1} destΔ={(spot - _lastDest).magnitude:F2} " +
-                    $"anchorSep={selfSep:F2} radius={_agent.radius:F2} avoid={_agent.obstacleAvoidanceType}");
+                    $"anchorSep={anchorSep:F2} radius={_agent.radius:F2} avoid={_agent.obstacleAvoidanceType}");
             }
 
             // Facing: the combat target, else the face point, else the loaf spot, else the owner.

@@ -506,8 +506,8 @@ namespace CompanionKit
             if (SpeciesTable.TryResolveKey(DonorHarvest.DonorScenes, species, out _, out var viable)
                 && viable is { Count: > 0 })
             {
-                var axis = DonorTable.FilterViable(viable, out var expeditions);
-                r.HasAdditiveDonor = axis.Count > 0;
+                var additive = DonorTable.FilterViable(viable, out var expeditions);
+                r.HasAdditiveDonor = additive.Count > 0;
                 r.HasExpeditionScenes = expeditions.Count > 0;
                 r.FirstExpeditionScene = expeditions.Count > 0 ? expeditions[0] : null;
             }
