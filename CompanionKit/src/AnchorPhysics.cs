@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace CompanionKit
 {
-    // ADR-014 — who the glued anchor physically blocks. The glued NPC has a solid capsule controller + a
+    // Who the glued anchor physically blocks. The glued NPC has a solid capsule controller + a
     // blocking BoxCollider, so the player walked INTO it as if into a wall. The policy itself is the Core
     // AnchorPhysicsPolicy; this is the Unity boundary that applies it.
     //

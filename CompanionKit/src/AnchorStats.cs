@@ -46,7 +46,7 @@ namespace CompanionKit
         private string TagAnchor { get { return CompanionRuntime.Tag("ANCHOR", Cfg); } }
         private bool HasLiveAnchor { get { Character c = _current(); return c != null && c.Alive; } }
 
-        // Reconciles the applied creature-stat overlay (ADR-009): one stack per stat on the anchored
+        // Reconciles the applied creature-stat overlay: one stack per stat on the anchored
         // player's CharacterStats under a dedicated source id.
         //  - eff null -> REMOVE only our stacks (ghost defaults again).
         //  - eff set -> remove-then-add the delta against the recorded baseline, skipped when the wanted
@@ -217,7 +217,7 @@ namespace CompanionKit
             }
         }
 
-        // The anchored pet's temperature drain (ADR-017): health can NEVER reach 0 and the anchor can
+        // The anchored pet's temperature drain: health can NEVER reach 0 and the anchor can
         // NEVER be killed. Returns whether the drain reached the floor.
         public bool ApplyTemperatureDrain(float amount)
         {
@@ -248,7 +248,7 @@ namespace CompanionKit
             return $"hp={st.CurrentHealth:F0}/{st.MaxHealth:F0} ({pct:F0}%) critFired={critFired}";
         }
 
-        // ADR-011: top the anchored player up to max health. Returns false when there is no live
+        // Top the anchored player up to max health. Returns false when there is no live
         // anchored player.
         public bool Heal()
         {
@@ -258,7 +258,7 @@ namespace CompanionKit
             return true;
         }
 
-        // ADR-011: a restorative meal — ADD a bounded amount to current health, capped at max.
+        // A restorative meal — ADD a bounded amount to current health, capped at max.
         // reArmCrit is set only when the heal left the anchor ABOVE half health, so the caller can re-arm
         // the one-shot crit restore.
         public bool HealAmount(float amount, out bool reArmCrit)

@@ -84,7 +84,7 @@ namespace CompanionKit
         }
 
         /// <summary>
-        /// Bug 31 — the EXACT-key doorway, for callers that refuse a substitute outright (a SPAWN): returns
+        /// The EXACT-key doorway, for callers that refuse a substitute outright (a SPAWN): returns
         /// a template only when it is cached under exactly this key and is not a <see cref="BodyTemplate.Substituted"/>
         /// entry. A refused entry stays in the cache (<see cref="TryResolve"/> may still hand it out).
         /// </summary>
@@ -180,7 +180,7 @@ namespace CompanionKit
                     { squadMember.AISquad = null; }
                 }
 
-                // Bug 24 — copy the ragdoll joints onto the clone, then check the rig — either outcome is logged.
+                // Copy the ragdoll joints onto the clone, then check the rig — either outcome is logged.
                 string jointSummary = RagdollRig.RestoreJoints(src.gameObject, clone,
                     (string w) => CompanionRuntime.Log.LogWarning("[TEMPLATE] ragdoll ('" + key + "'): " + w));
                 if (jointSummary != null)
@@ -190,14 +190,14 @@ namespace CompanionKit
                 // The rig check runs after the joints are restored, so it audits the final clone.
                 RigCheck(src.gameObject, clone, key);
 
-                // Bug 28 — identity is what the game CALLS the donor, never the ASKED-FOR key.
+                // Identity is what the game CALLS the donor, never the ASKED-FOR key.
                 string species = DonorHarvest.IdentityFor(key, src);
                 var captured = new BodyTemplate
                 {
                     Dormant = clone,
                     Key = key,
                     SpeciesId = species,
-                    Captured = AttributeCapture.From(src), // Bug 24
+                    Captured = AttributeCapture.From(src),
                     Substituted = !Core.StatAdoption.IsSameSpecies(key, species),
                 };
 
@@ -253,7 +253,7 @@ namespace CompanionKit
         /// </summary>
         static void RigCheck(GameObject donor, GameObject clone, string key)
         {
-            // (Bug 24) Audit the clone's renderer rig after every capture; when unhealthy, log forensics and,
+            // Audit the clone's renderer rig after every capture; when unhealthy, log forensics and,
             // if [Rig] repair is enabled, repair it and audit again.
             System.Action<string> say = (string w) =>
                 CompanionRuntime.Log.LogWarning("[RIG] ('" + key + "') " + w);
@@ -305,13 +305,13 @@ namespace CompanionKit
                     Drop(template.Key);
                     return null;
                 }
-                // A SPAWN hands BuildPuppet the template's attribute capture (Bug 24); ranged settings pass through (Bug 21).
+                // A SPAWN hands BuildPuppet the template's attribute capture; ranged settings pass through.
                 var puppet = BodyFactory.BuildPuppet(body, player, consume: false,
                     rangedProjectileFilter: rangedProjectileFilter, rangedSkillPrefabId: rangedSkillPrefabId,
                     precaptured: template.Captured);
                 if (puppet != null)
                 {
-                    // Bug 28: the puppet's identity is the template's captured species.
+                    // The puppet's identity is the template's captured species.
                     if (!string.IsNullOrEmpty(template.SpeciesId))
                     {
                         // The template's species overrides whatever BuildPuppet set. When the

@@ -49,7 +49,7 @@ namespace CompanionKit
                 combat.Settings = _settings;
                 combat.Owner = _owner.Get;
             }
-            // The body FOLLOWS the anchor (Bug 38 #17).
+            // The body FOLLOWS the anchor.
             Anchor.AttachBody(body);
             return combat;
         }
@@ -81,7 +81,7 @@ namespace CompanionKit
                 Body.FollowOverride = follow;
             }
 
-            // Bug 5: while engaged in pin mode, pin the anchor to the body's position each tick.
+            // While engaged in pin mode, pin the anchor to the body's position each tick.
             if (Cfg.GlueMode == CompanionKit.Core.AnchorGlueMode.Pin && Body.CombatTarget != null)
             {
                 Anchor.PinTo(Body.transform.position);

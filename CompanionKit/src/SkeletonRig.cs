@@ -6,7 +6,7 @@ using UnityEngine;
 namespace CompanionKit
 {
     /// <summary>
-    /// (Bug 24) The skinned-renderer rig of a captured clone: a bone or root bone that lies outside the clone's
+    /// The skinned-renderer rig of a captured clone: a bone or root bone that lies outside the clone's
     /// own hierarchy (still the donor's, or gone with the donor scene) makes every puppet from it mis-render.
     /// </summary>
     public static class SkeletonRig

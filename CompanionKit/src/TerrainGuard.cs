@@ -74,7 +74,7 @@ namespace CompanionKit
         }
 
         /// <summary>
-        /// Points each broken tile at its coarse Lod2 mesh. The Lod2 ground sits at the wrong height (Bug 32);
+        /// Points each broken tile at its coarse Lod2 mesh. The Lod2 ground sits at the wrong height;
         /// a zone reload is the clean fix.
         /// </summary>
         public static void RepairNow(string label)

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CompanionKit.Tests.Plugin
 {
-    /// <summary>The plug-in's jobs P1–P15, driven as example/Host joins them: verbs through ck_cmd.txt,
+    /// <summary>The plug-in's jobs, driven as example/Host joins them: verbs through ck_cmd.txt,
     /// options in the cfg file, the player loop fast-forwarded.</summary>
     [Collection(WorldHarness.Collection)]
     public class PluginJobsTests
