@@ -31,7 +31,7 @@ namespace CompanionKit
         private string TagAnchor { get { return CompanionRuntime.Tag("ANCHOR", Cfg); } }
         private string TagGlue { get { return CompanionRuntime.Tag("GLUE", Cfg); } }
 
-        // Extracted collaborators.
+        // Collaborators.
         private readonly AnchorStats _stats;
         private readonly AnchorDressing _dressing;
 
